@@ -10,7 +10,6 @@ using PdfSharp;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Pdf.Advanced;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.Win32;
 using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.Web.WebView2.Core;
