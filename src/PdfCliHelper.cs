@@ -39,7 +39,11 @@ namespace prisara
             {
                 // The flag records only whether attach succeeded; if it fails, later calls try
                 // again.
-                consoleAttached = AttachConsole(ATTACH_PARENT_PROCESS);
+                // Off Windows there is no kernel32: the process already writes to the console that
+                // started it.
+                try { consoleAttached = AttachConsole(ATTACH_PARENT_PROCESS); }
+                catch (EntryPointNotFoundException) { consoleAttached = true; }
+                catch (DllNotFoundException) { consoleAttached = true; }
                 try
                 {
                     // Standard output and error are wrapped with AutoFlush so each line appears at
