@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Linq;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using Xunit;
+
+namespace prisara.Tests
+{
+    /// <summary>
+    /// The /silent command line, run through the exe's own entry point as a user starts it.
+    /// </summary>
+    public class CliTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "prisara_cli_" + Guid.NewGuid().ToString("N"));
+
+        public CliTests() { Directory.CreateDirectory(dir); }
+
+        public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
+
+        private static int Run(params string[] args)
+        {
+            return (int)typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args });
+        }
+
+        private string P(string name) { return Path.Combine(dir, name); }
+
+        /// <summary>A PDF whose page i is 100 + 10 * i points wide, so order can be read back.</summary>
+        private string MakePdf(string name, int pages, int firstWidth = 100)
+        {
+            using (PdfDocument doc = new PdfDocument())
+            {
+                for (int i = 0; i < pages; i++) doc.AddPage().Width = PdfSharp.Drawing.XUnit.FromPoint(firstWidth + 10 * i);
+                doc.Save(P(name));
+            }
+            return P(name);
+        }
+
+        private static int[] Widths(string path, string password = null)
+        {
+            using (PdfDocument doc = password == null ? PdfReader.Open(path, PdfDocumentOpenMode.Import) : PdfReader.Open(path, password, PdfDocumentOpenMode.Import))
+                return doc.Pages.Cast<PdfPage>().Select(p => (int)Math.Round(p.Width.Point)).ToArray();
+        }
+
+        [Fact]
+        public void Combine_MergesFilesInArgumentOrder()
+        {
+            string a = MakePdf("a.pdf", 2, 100), b = MakePdf("b.pdf", 1, 300);
+            Assert.Equal(0, Run("/silent", "/combine", "/out", P("m.pdf"), b, a));
+            Assert.Equal(new[] { 300, 100, 110 }, Widths(P("m.pdf")));
+        }
+
+        [Fact]
+        public void Split_WritesOnePdfPerPage()
+        {
+            string a = MakePdf("a.pdf", 3);
+            Assert.Equal(0, Run("/silent", "/split", "/outdir", P("parts"), a));
+            Assert.Equal(3, Directory.GetFiles(P("parts"), "*.pdf").Length);
+        }
+
+        [Fact]
+        public void ExtractAndDeletePages_FollowThePageList()
+        {
+            string a = MakePdf("a.pdf", 4);
+            Assert.Equal(0, Run("/silent", "/extract_pages", "/pages", "3,1", "/out", P("x.pdf"), a));
+            Assert.Equal(new[] { 100, 120 }, Widths(P("x.pdf")));
+            Assert.Equal(0, Run("/silent", "/delete", "/pages", "2-3", "/out", P("d.pdf"), a));
+            Assert.Equal(new[] { 100, 130 }, Widths(P("d.pdf")));
+        }
+
+        [Fact]
+        public void Rotate_TurnsOnlyTheListedPages()
+        {
+            string a = MakePdf("a.pdf", 2);
+            Assert.Equal(0, Run("/silent", "/rotate", "/angle", "180", "/pages", "2", "/out", P("r.pdf"), a));
+            using (PdfDocument doc = PdfReader.Open(P("r.pdf"), PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal(0, doc.Pages[0].Rotate);
+                Assert.Equal(180, doc.Pages[1].Rotate);
+            }
+        }
+
+        [Fact]
+        public void ProtectWithAes256_ThenDecrypt_RoundTripsThePassword()
+        {
+            string a = MakePdf("a.pdf", 2);
+            Assert.Equal(0, Run("/silent", "/sec", "/pwd", "user 1", "/masterpwd", "owner", "/aes256", "/nocopy", "/out", P("s.pdf"), a));
+            Assert.ThrowsAny<Exception>(() => Widths(P("s.pdf")));
+            Assert.Equal(new[] { 100, 110 }, Widths(P("s.pdf"), "user 1"));
+            Assert.Equal(0, Run("/silent", "/decrypt", "/pwd", "user 1", "/out", P("plain.pdf"), P("s.pdf")));
+            Assert.Equal(new[] { 100, 110 }, Widths(P("plain.pdf")));
+        }
+
+        [Fact]
+        public void Properties_AreWritten()
+        {
+            string a = MakePdf("a.pdf", 1);
+            Assert.Equal(0, Run("/silent", "/prop", "/title", "請求書", "/author", "山田", "/out", P("p.pdf"), a));
+            using (PdfDocument doc = PdfReader.Open(P("p.pdf"), PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal("請求書", doc.Info.Title);
+                Assert.Equal("山田", doc.Info.Author);
+            }
+        }
+
+        [Fact]
+        public void Bookmarks_ExportThenImport_KeepTitlesAndPages()
+        {
+            string a = MakePdf("a.pdf", 3);
+            using (PdfDocument doc = PdfReader.Open(a, PdfDocumentOpenMode.Modify))
+            {
+                doc.Outlines.Add("第1章", doc.Pages[0], true);
+                doc.Outlines.Add("第2章", doc.Pages[2], true);
+                doc.Save(P("src.pdf"));
+            }
+            Assert.Equal(0, Run("/silent", "/export_bookmarks", "/format", "xml", "/out", P("bm.xml"), P("src.pdf")));
+            Assert.Equal(0, Run("/silent", "/import_bookmarks", "/bookmark", P("bm.xml"), "/out", P("imp.pdf"), a));
+            using (PdfDocument doc = PdfReader.Open(P("imp.pdf"), PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal(new[] { "第1章", "第2章" }, doc.Outlines.Select(o => o.Title).ToArray());
+                Assert.Same(doc.Pages[2], doc.Outlines[1].DestinationPage);
+            }
+        }
+
+        [Fact]
+        public void Errors_GiveExitCodeOneAndWriteNothing()
+        {
+            string a = MakePdf("a.pdf", 2);
+            Assert.Equal(1, Run("/silent", "/extract_pages", "/pages", "9", "/out", P("none.pdf"), a));
+            Assert.Equal(1, Run("/silent", "/delete_pages", "/pages", "1-2", "/out", P("none.pdf"), a));
+            Assert.Equal(1, Run("/silent", "/split", P("missing.pdf")));
+            Assert.Equal(1, Run("/silent", "/nosuchcommand", a));
+            Assert.Equal(1, Run("/silent", "/combine"));
+            Assert.False(File.Exists(P("none.pdf")));
+        }
+    }
+}
