@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using prisara.Mcp;
+using Xunit;
+
+namespace prisara.Tests
+{
+    public class McpTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "mcp_" + Guid.NewGuid().ToString("N"), "ws");
+
+        public McpTests()
+        {
+            Directory.CreateDirectory(_dir);
+            MakePdf("a.pdf", 1);
+            MakePdf("b.pdf", 2);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Path.GetDirectoryName(_dir), true); } catch { }
+        }
+
+        private void MakePdf(string name, int pages)
+        {
+            using (var doc = new PdfDocument())
+            {
+                for (int i = 0; i < pages; i++) doc.AddPage();
+                doc.Save(Path.Combine(_dir, name));
+            }
+        }
+
+        // The stdio server's own line handler, as RunAsync calls it for each input line.
+        private static JObject Send(McpServer server, string line)
+        {
+            MethodInfo m = typeof(McpServer).GetMethod("ProcessMessageAsync", BindingFlags.NonPublic | BindingFlags.Instance);
+            return JObject.Parse(((Task<string>)m.Invoke(server, new object[] { line })).GetAwaiter().GetResult());
+        }
+
+        private static JToken Call(McpServer server, string tool, object args)
+        {
+            string line = JsonConvert.SerializeObject(new { jsonrpc = "2.0", id = 7, method = "tools/call", @params = new { name = tool, arguments = args } });
+            JObject reply = Send(server, line);
+            Assert.Equal(7, (int)reply["id"]);
+            return reply["result"];
+        }
+
+        [Fact]
+        public void ToolCall_MergesWorkspacePdfs()
+        {
+            JToken result = Call(new McpServer(_dir), "merge_pdf", new { files = new[] { "a.pdf", "b.pdf" }, output = "out/m.pdf" });
+
+            Assert.False((bool)result["isError"]);
+            Assert.Equal("Created: " + Path.Combine("out", "m.pdf"), (string)result["content"][0]["text"]);
+            using (PdfDocument doc = PdfReader.Open(Path.Combine(_dir, "out", "m.pdf"), PdfDocumentOpenMode.Import))
+                Assert.Equal(3, doc.PageCount);
+        }
+
+        [Fact]
+        public void ErrorPaths_ComeBackAsErrorResults()
+        {
+            var server = new McpServer(_dir);
+            // Output outside the workspace: refused before any folder is created.
+            Assert.True((bool)Call(server, "split_pdf", new { file = "a.pdf", output_dir = "../evil" })["isError"]);
+            Assert.False(Directory.Exists(Path.Combine(Path.GetDirectoryName(_dir), "evil")));
+            Assert.True((bool)Call(server, "no_such_tool", new { })["isError"]);
+            Assert.True((bool)Call(server, "extract_pages", new { file = "a.pdf" })["isError"]);
+
+            JToken ro = Call(new McpServer(_dir, true), "split_pdf", new { file = "a.pdf" });
+            Assert.True((bool)ro["isError"]);
+            Assert.False(File.Exists(Path.Combine(_dir, "a_001.pdf")));
+
+            JObject parse = Send(server, "{not json");
+            Assert.Equal(-32700, (int)parse["error"]["code"]);
+            Assert.Equal(JTokenType.Null, parse["id"].Type);
+        }
+    }
+}
