@@ -522,5 +522,92 @@ namespace prisara
             }
             catch (Exception ex) { if (ex is OperationCanceledException) return; this.Invoke(new MethodInvoker(() => { ShowToastNotification("エラー", ex.Message); })); }
         }
+
+        /// <summary>
+        /// Opens the visual editor on the given PDFs and, on OK, saves its pages as one new file
+        /// named after the first PDF with the suffix "_編集".
+        /// </summary>
+        private void fnVisualEditor(List<string> pdfPaths)
+        {
+            try
+            {
+                using (FormVisualEditor editor = new FormVisualEditor(pdfPaths))
+                {
+                    if (editor.ShowDialog(this) != DialogResult.OK) return;
+                    SaveAsProcessedFile(pdfPaths[0], BuildVisualEditorPdf(editor.FinalPages), "編集を保存しました。", "_編集");
+                }
+            }
+            catch (Exception ex) { if (ex is OperationCanceledException) return; ShowToastNotification("エラー", ex.Message); }
+        }
+
+        /// <summary>
+        /// Builds the editor's result: each page imported from its source (1-based index), its texts
+        /// and shapes drawn in the displayed frame, where the 800-px-wide thumbnail maps to the
+        /// displayed page width, then the editor's rotation added to the page's own.
+        /// </summary>
+        private byte[] BuildVisualEditorPdf(List<FormVisualEditor.PageEditInfo> pages)
+        {
+            Dictionary<string, PdfDocument> sources = new Dictionary<string, PdfDocument>();
+            try
+            {
+                using (PdfDocument outDoc = new PdfDocument())
+                {
+                    foreach (var info in pages)
+                    {
+                        if (!sources.ContainsKey(info.sourcePath)) sources[info.sourcePath] = OpenPdf(info.sourcePath, PdfDocumentOpenMode.Import);
+                        PdfPage page = outDoc.AddPage(sources[info.sourcePath].Pages[info.index - 1]);
+                        using (XGraphics gfx = XGraphics.FromPdfPage(page))
+                        {
+                            // Same frame as ApplyHeaderFooterToPdf: the page as displayed.
+                            int rotate = ((page.Rotate % 360) + 360) % 360;
+                            double origW = page.Width.Point, origH = page.Height.Point, virtualW = origW;
+                            if (rotate == 90) { virtualW = origH; gfx.TranslateTransform(0, origH); gfx.RotateTransform(-90); }
+                            else if (rotate == 180) { gfx.TranslateTransform(origW, origH); gfx.RotateTransform(180); }
+                            else if (rotate == 270) { virtualW = origH; gfx.TranslateTransform(origW, 0); gfx.RotateTransform(90); }
+                            double s = virtualW / 800.0;
+
+                            foreach (var t in info.texts ?? new List<FormVisualEditor.TextAnnotation>())
+                                PdfUtility.DrawTextAsPath(gfx, t.text, new XRect(t.x * s, t.y * s, virtualW, t.fontSize * s * 2), GetFontFamily(t.fontName), t.fontSize * s, new XSolidBrush(VisualEditorColor(t.color)), XStringFormats.TopLeft, false, false, 0f);
+
+                            foreach (var sh in info.shapes ?? new List<FormVisualEditor.ShapeAnnotation>())
+                            {
+                                XPen pen = new XPen(VisualEditorColor(sh.borderColor), sh.borderWidth * s);
+                                XBrush fill = string.IsNullOrEmpty(sh.fillColor) ? null : new XSolidBrush(VisualEditorColor(sh.fillColor));
+                                double x = sh.x * s, y = sh.y * s, w = sh.width * s, h = sh.height * s;
+                                if (sh.type == "rect" && sh.borderRadius > 0) gfx.DrawRoundedRectangle(pen, fill, x, y, w, h, sh.borderRadius * s * 2, sh.borderRadius * s * 2);
+                                else if (sh.type == "rect") gfx.DrawRectangle(pen, fill, x, y, w, h);
+                                else if (sh.type == "ellipse") gfx.DrawEllipse(pen, fill, x, y, w, h);
+                                else
+                                {
+                                    gfx.DrawLine(pen, x, y, x + w, y + h);
+                                    // Arrow heads as the page draws them: arrowDir 0 at the end, 1 at the start, 2 at both.
+                                    Action<double, double, double, double> head = (x1, y1, x2, y2) =>
+                                    {
+                                        double a = Math.Atan2(y2 - y1, x2 - x1), len = (8 + 3 * sh.borderWidth) * s;
+                                        gfx.DrawPolygon(new XSolidBrush(pen.Color), new[] { new XPoint(x2, y2), new XPoint(x2 - len * Math.Cos(a - 0.45), y2 - len * Math.Sin(a - 0.45)), new XPoint(x2 - len * Math.Cos(a + 0.45), y2 - len * Math.Sin(a + 0.45)) }, XFillMode.Winding);
+                                    };
+                                    if (sh.type == "arrow" && sh.arrowDir != 1) head(x, y, x + w, y + h);
+                                    if (sh.type == "arrow" && sh.arrowDir >= 1) head(x + w, y + h, x, y);
+                                }
+                            }
+                        }
+                        page.Rotate = (((page.Rotate + info.rotate) % 360) + 360) % 360;
+                    }
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        PdfUtility.ApplyDefaultMetadata(outDoc);
+                        outDoc.Save(ms, false);
+                        return ms.ToArray();
+                    }
+                }
+            }
+            finally { foreach (PdfDocument d in sources.Values) d.Dispose(); }
+        }
+
+        /// <summary>"#rrggbb" from the editor page to an XColor.</summary>
+        private static XColor VisualEditorColor(string html)
+        {
+            return XColor.FromArgb(ColorTranslator.FromHtml(html).ToArgb());
+        }
     }
 }
