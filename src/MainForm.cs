@@ -359,11 +359,14 @@ namespace prisara
             }
         }
 
+#if !MONO
+        // Mono's WinForms has no DpiChangedEventArgs and refuses to load a form overriding it.
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
             AdjustUIForDPI();
         }
+#endif
 
         /// <summary>
         /// Inserts every page of the second file into the first at a position the user picks, and
@@ -897,5 +900,448 @@ namespace prisara
         private ToolStripSeparator toolStripSeparatorOptionsMcp;
         private ToolStripMenuItem mcpSetupToolStripMenuItem;
         private FolderBrowserDialog folderBrowserDialog1;
+
+        // コマンドライン引数 (ファイルパス、/jump_optimize、/jump_extract)
+        public string[] StartupArgs;
+        private NotifyIcon notifyIcon1;
+
+        private void MainForm_Load(object sender, EventArgs e)
+        {
+            InitializeWPFControls();
+            InitializeJumpList();
+            AdjustUIForDPI();
+            if (StartupArgs == null) return;
+
+            List<string> files = new List<string>();
+            foreach (string arg in StartupArgs)
+            {
+                if (!arg.StartsWith("/jump_")) files.Add(arg);
+            }
+            AddFiles(files.ToArray());
+            // The jump-list tasks run once the window is shown.
+            if (Array.IndexOf(StartupArgs, "/jump_optimize") >= 0)
+            {
+                this.BeginInvoke(new MethodInvoker(() => toolStripDropDownButtonCompress.ShowDropDown()));
+            }
+            else if (Array.IndexOf(StartupArgs, "/jump_extract") >= 0)
+            {
+                this.BeginInvoke(new MethodInvoker(() =>
+                {
+                    if (files.Count == 0 && openFileDialog1.ShowDialog(this) == DialogResult.OK) files.AddRange(openFileDialog1.FileNames);
+                    ExtractImagesOf(files);
+                }));
+            }
+        }
+
+        private PdfDocument OpenPdf(string path, PdfDocumentOpenMode mode)
+        {
+            string usedPassword;
+            return PdfUtility.OpenPdf(path, out usedPassword, mode, this, false, "");
+        }
+
+        /// <summary>
+        /// Writes &lt;name&gt;&lt;suffix&gt;.pdf beside the source or in the chosen output folder, adding
+        /// (1), (2)… instead of overwriting. With manual naming the save dialog asks, and Cancel
+        /// throws OperationCanceledException.
+        /// </summary>
+        public void SaveAsProcessedFile(string sourcePath, byte[] data, string message, string suffix, bool showToast = true)
+        {
+            string dir = OutputDirFor(sourcePath);
+            string name = Path.GetFileNameWithoutExtension(sourcePath) + suffix;
+            string path = Path.Combine(dir, name + ".pdf");
+            for (int i = 1; File.Exists(path); i++) path = Path.Combine(dir, name + "(" + i + ").pdf");
+
+            if (manualNamingToolStripMenuItem.Checked)
+            {
+                saveFileDialog1.InitialDirectory = dir;
+                saveFileDialog1.FileName = Path.GetFileName(path);
+                if (saveFileDialog1.ShowDialog(this) != DialogResult.OK) throw new OperationCanceledException();
+                path = saveFileDialog1.FileName;
+            }
+
+            File.WriteAllBytes(path, data);
+            SetStatusMessage(message);
+            if (showToast) ShowToastNotification("処理完了", message);
+            if (preview_m.Checked)
+            {
+                try { System.Diagnostics.Process.Start(path); } catch { }
+            }
+        }
+
+        private string OutputDirFor(string sourcePath)
+        {
+            if (outputSelectDirToolStripMenuItem.Checked && Directory.Exists(customOutputDir)) return customOutputDir;
+            return Path.GetDirectoryName(sourcePath);
+        }
+
+        public void ShowToastNotification(string title, string message)
+        {
+            SetStatusMessage(message);
+            try
+            {
+                if (notifyIcon1 == null) notifyIcon1 = new NotifyIcon(components) { Icon = this.Icon, Text = "prisara" };
+                notifyIcon1.Visible = true;
+                notifyIcon1.ShowBalloonTip(3000, title, message, title == "エラー" ? ToolTipIcon.Error : ToolTipIcon.Info);
+            }
+            catch
+            {
+            }
+        }
+
+        public void UpdateTaskbarProgress(int value, int max, Microsoft.WindowsAPICodePack.Taskbar.TaskbarProgressBarState state)
+        {
+            if (!Microsoft.WindowsAPICodePack.Taskbar.TaskbarManager.IsPlatformSupported) return;
+            Microsoft.WindowsAPICodePack.Taskbar.TaskbarManager.Instance.SetProgressState(state);
+            if (state != Microsoft.WindowsAPICodePack.Taskbar.TaskbarProgressBarState.NoProgress)
+            {
+                Microsoft.WindowsAPICodePack.Taskbar.TaskbarManager.Instance.SetProgressValue(value, max);
+            }
+        }
+
+        // ---- ファイルリスト ----
+
+        private void AddFiles(string[] paths)
+        {
+            foreach (string p in paths)
+            {
+                if (!File.Exists(p)) continue;
+                ListViewItem item = new ListViewItem(Path.GetFileName(p));
+                item.SubItems.Add(Path.GetFullPath(p));
+                item.SubItems.Add(File.GetLastWriteTime(p).ToString("yyyy/MM/dd HH:mm:ss"));
+                listView1.Items.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// Full paths of the selected .pdf rows in list order. With none, asks in the status bar.
+        /// </summary>
+        private List<string> SelectedPdfPaths()
+        {
+            List<string> list = new List<string>();
+            foreach (ListViewItem item in listView1.SelectedItems)
+            {
+                if (Path.GetExtension(item.SubItems[1].Text).ToLower() == ".pdf") list.Add(item.SubItems[1].Text);
+            }
+            if (list.Count == 0) SetStatusMessage("PDFファイルを選択してください。");
+            return list;
+        }
+
+        private void AddFilesToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            if (openFileDialog1.ShowDialog(this) == DialogResult.OK) AddFiles(openFileDialog1.FileNames);
+        }
+
+        private void listView1_DragEnter(object sender, DragEventArgs e)
+        {
+            e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+        }
+
+        private void listView1_DragDrop(object sender, DragEventArgs e)
+        {
+            string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
+            if (files != null) AddFiles(files);
+        }
+
+        /// <summary>
+        /// Sorts once by the clicked column: ascending, or descending when that column already
+        /// shows ▲. The sorter is removed afterwards so moved rows stay where they are put.
+        /// </summary>
+        private void listView1_ColumnClick(object sender, ColumnClickEventArgs e)
+        {
+            SortOrder order = listView1.Columns[e.Column].Text.EndsWith("▲") ? SortOrder.Descending : SortOrder.Ascending;
+            foreach (ColumnHeader col in listView1.Columns) col.Text = col.Text.TrimEnd('▲', '▼');
+            listView1.Columns[e.Column].Text += (order == SortOrder.Ascending) ? "▲" : "▼";
+            listViewItemSorter = new ListViewItemComparer(e.Column, order);
+            listView1.ListViewItemSorter = listViewItemSorter;
+            listView1.Sort();
+            listView1.ListViewItemSorter = null;
+        }
+
+        // ---- 加工 ----
+
+        private void JoinToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            System.Collections.IEnumerable rows = listView1.SelectedItems.Count >= 2 ? (System.Collections.IEnumerable)listView1.SelectedItems : listView1.Items;
+            List<string> files = new List<string>();
+            foreach (ListViewItem item in rows) files.Add(item.SubItems[1].Text);
+            if (files.Count < 2) { SetStatusMessage("結合するファイルを2つ以上追加してください。"); return; }
+            fnJoinPdfAsync(files, files[0], true);
+        }
+
+        private void AddPageToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            List<string> files = SelectedPdfPaths();
+            if (files.Count != 2) { SetStatusMessage("PDFファイルを2つ選択してください。"); return; }
+            fnAddPage(files[0], files[1]);
+        }
+
+        private void PullToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            foreach (string path in SelectedPdfPaths()) fnPullPdf(path);
+        }
+
+        private void SplitToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            List<string> files = SelectedPdfPaths();
+            if (files.Count == 0) return;
+            try
+            {
+                foreach (string path in files) fnSplitPdf(path);
+                ShowToastNotification("処理完了", "分割しました。");
+            }
+            catch (Exception ex)
+            {
+                if (!(ex is OperationCanceledException)) ShowToastNotification("エラー", ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Asks Form6 for a range (and with showKind the すべて/奇数/偶数 choice) for each selected
+        /// file and runs the job with (path, page list, start, end, kind). Cancel stops the rest.
+        /// </summary>
+        private void RunWithPageRange(string title, bool showKind, Action<string, List<int>, int, int, string> job)
+        {
+            foreach (string path in SelectedPdfPaths())
+            {
+                int pageCount;
+                try
+                {
+                    using (PdfDocument doc = OpenPdf(path, PdfDocumentOpenMode.InformationOnly)) pageCount = doc.PageCount;
+                }
+                catch (Exception ex)
+                {
+                    if (!(ex is OperationCanceledException)) ShowToastNotification("エラー", ex.Message);
+                    continue;
+                }
+                using (Form6 form6 = new Form6())
+                {
+                    form6.mainform = this;
+                    form6.Text = title + " - " + Path.GetFileName(path);
+                    form6.s_num.Maximum = pageCount;
+                    form6.e_num.Maximum = pageCount;
+                    form6.e_num.Value = pageCount;
+                    form6.comboKind.Visible = showKind;
+                    form6.ShowDialog(this);
+                    if (ok_flag.Text != "OK") return;
+
+                    List<int> pages = new List<int>();
+                    if (!string.IsNullOrEmpty(form6.textBox1.Text))
+                    {
+                        foreach (object item in form6.listBox1.Items) pages.Add((int)item);
+                    }
+                    job(path, pages, (int)form6.s_num.Value, (int)form6.e_num.Value, form6.comboKind.Text);
+                }
+            }
+        }
+
+        private void PickOutToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            RunWithPageRange("ページ指定", false, (p, pages, s, en, k) => fnPick_out(p, pages, s, en));
+        }
+
+        private void DeleteToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            RunWithPageRange("ページ削除", false, (p, pages, s, en, k) => fnSetPdfDelete(p, pages, s, en));
+        }
+
+        private void RotateLeftToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            RunWithPageRange("左回転", true, (p, pages, s, en, k) => fnSetPdfRotate(p, 2, s, en, k, pages));
+        }
+
+        private void RotateRightToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            RunWithPageRange("右回転", true, (p, pages, s, en, k) => fnSetPdfRotate(p, 1, s, en, k, pages));
+        }
+
+        private void Rotate180ToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            RunWithPageRange("180°回転", true, (p, pages, s, en, k) => fnSetPdfRotate(p, 3, s, en, k, pages));
+        }
+
+        private void HeaderFooterToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            fnPageaddBatch(SelectedPdfPaths());
+        }
+
+        /// <summary>
+        /// One password dialog for all selected files. A protected source is opened first, so its
+        /// password (asked if needed) reaches qpdf as the existing password.
+        /// </summary>
+        private void PasswordToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            List<string> files = SelectedPdfPaths();
+            if (files.Count == 0) return;
+            using (FormPassword frm = new FormPassword())
+            {
+                frm.mainform = this;
+                frm.ShowDialog(this);
+            }
+            if (ok_flag.Text != "OK") return;
+
+            foreach (string path in files)
+            {
+                string usedPassword;
+                try
+                {
+                    using (PdfUtility.OpenPdf(path, out usedPassword, PdfDocumentOpenMode.InformationOnly, this, false, "")) { }
+                }
+                catch (Exception ex)
+                {
+                    if (!(ex is OperationCanceledException)) ShowToastNotification("エラー", ex.Message);
+                    continue;
+                }
+                fnSetPdfPassword(path, usedPassword, Upass_tmp, Opass_tmp, EncryptionMethod_tmp == "AES-256", allowPrinting_tmp, allowModifyContents_tmp, allowCopy_tmp, allowModifyAnnotations_tmp, allowFillIn_tmp, allowScreenReaders_tmp, allowAssembly_tmp);
+            }
+        }
+
+        private void PropertyToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            foreach (string path in SelectedPdfPaths())
+            {
+                try
+                {
+                    using (PdfDocument doc = OpenPdf(path, PdfDocumentOpenMode.InformationOnly))
+                    {
+                        AddTitle_tmp = doc.Info.Title;
+                        AddAuthor_tmp = doc.Info.Author;
+                        AddSubject_tmp = doc.Info.Subject;
+                        AddKeywords_tmp = doc.Info.Keywords;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (!(ex is OperationCanceledException)) ShowToastNotification("エラー", ex.Message);
+                    continue;
+                }
+                using (FormProperty frm = new FormProperty())
+                {
+                    frm.mainform = this;
+                    frm.ShowDialog(this);
+                }
+                if (ok_flag.Text != "OK") return;
+                fnSetPdfpropaty(path, AddTitle_tmp, AddAuthor_tmp, AddSubject_tmp, AddKeywords_tmp);
+            }
+        }
+
+        private async void denchohoToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            List<string> files = SelectedPdfPaths();
+            if (files.Count == 0) return;
+            string destDir = outputSelectDirToolStripMenuItem.Checked ? customOutputDir : "";
+            int done = 0;
+            for (int i = 0; i < files.Count; i++)
+            {
+                SetStatusProgress(i * 100 / files.Count, "電帳法リネーム中: " + Path.GetFileName(files[i]));
+                try
+                {
+                    DenchohoInfo info = await CompliancyUtility.ExtractInfoAsync(files[i]);
+                    CompliancyUtility.RenameFile(info, destDir);
+                    CompliancyUtility.UpdateCsvIndex(info);
+                    done++;
+                }
+                catch (Exception ex)
+                {
+                    ShowToastNotification("エラー", Path.GetFileName(files[i]) + ": " + ex.Message);
+                }
+            }
+            SetStatusProgress(0);
+            ShowToastNotification("処理完了", files.Count + " 件中 " + done + " 件をリネームし、索引 (CSV) に登録しました。");
+        }
+
+        private void Compress(PdfUtility.CompressionMode mode)
+        {
+            foreach (string path in SelectedPdfPaths())
+            {
+                string tempPath = Path.GetTempFileName();
+                try
+                {
+                    PdfUtility.CompressPdf(path, tempPath, mode, (cur, total) => SetStatusProgress(total > 0 ? cur * 100 / total : 0, "軽量化圧縮中..."));
+                    SaveAsProcessedFile(path, File.ReadAllBytes(tempPath), "軽量化圧縮を完了しました。", "_軽量化");
+                }
+                catch (Exception ex)
+                {
+                    if (ex is OperationCanceledException) SetStatusMessage("処理を中止しました。");
+                    else ShowToastNotification("エラー", ex.Message);
+                }
+                finally
+                {
+                    File.Delete(tempPath);
+                    SetStatusProgress(0);
+                }
+            }
+        }
+
+        private void CompressQualityToolStripMenuItem_Click(object sender, EventArgs e) { Compress(PdfUtility.CompressionMode.Quality); }
+        private void CompressSizeToolStripMenuItem_Click(object sender, EventArgs e) { Compress(PdfUtility.CompressionMode.Size); }
+        private void CompressBwToolStripMenuItem_Click(object sender, EventArgs e) { Compress(PdfUtility.CompressionMode.BwScan); }
+
+        private void ExtractImagesToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            ExtractImagesOf(SelectedPdfPaths());
+        }
+
+        private void ExtractImagesOf(List<string> files)
+        {
+            if (files.Count == 0) return;
+            int count = 0;
+            foreach (string path in files)
+            {
+                try
+                {
+                    string outDir = Path.Combine(OutputDirFor(path), Path.GetFileNameWithoutExtension(path) + "_抽出画像");
+                    count += PdfCliHelper.ExtractImages(path, outDir).Count;
+                }
+                catch (Exception ex)
+                {
+                    ShowToastNotification("エラー", ex.Message);
+                }
+            }
+            ShowToastNotification("処理完了", count + " 個の画像を抽出しました。");
+        }
+
+        private void visualEditorToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            List<string> files = SelectedPdfPaths();
+            if (files.Count > 0) fnVisualEditor(files);
+        }
+
+        // ---- オプション ----
+
+        private void outputSameDirToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            outputSameDirToolStripMenuItem.Checked = true;
+            outputSelectDirToolStripMenuItem.Checked = false;
+            SaveSettings();
+        }
+
+        private void outputSelectDirToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            folderBrowserDialog1.SelectedPath = customOutputDir;
+            if (folderBrowserDialog1.ShowDialog(this) != DialogResult.OK) return;
+            customOutputDir = folderBrowserDialog1.SelectedPath;
+            outputSelectDirToolStripMenuItem.Checked = true;
+            outputSameDirToolStripMenuItem.Checked = false;
+            SaveSettings();
+        }
+
+        private void autoNamingToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            autoNamingToolStripMenuItem.Checked = true;
+            manualNamingToolStripMenuItem.Checked = false;
+            SaveSettings();
+        }
+
+        private void manualNamingToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            manualNamingToolStripMenuItem.Checked = true;
+            autoNamingToolStripMenuItem.Checked = false;
+            SaveSettings();
+        }
+
+        private void preview_m_Click(object sender, EventArgs e)
+        {
+            SaveSettings();
+        }
     }
 }

@@ -533,7 +533,8 @@ namespace prisara
             {
                 using (FormVisualEditor editor = new FormVisualEditor(pdfPaths))
                 {
-                    if (editor.ShowDialog(this) != DialogResult.OK) return;
+                    // The editor closes itself (and is disposed) when WebView2 cannot start.
+                    if (editor.IsDisposed || editor.ShowDialog(this) != DialogResult.OK) return;
                     SaveAsProcessedFile(pdfPaths[0], BuildVisualEditorPdf(editor.FinalPages), "編集を保存しました。", "_編集");
                 }
             }

@@ -5,6 +5,9 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Xunit;
 
+// Several test classes create forms; WinForms under Mono does not take that from parallel threads.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace prisara.Tests
 {
     /// <summary>
