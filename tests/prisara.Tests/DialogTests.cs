@@ -30,37 +30,43 @@ public class DialogTests
     [Fact]
     public void Form6_PageListIsParsedIntoListBoxOnOk()
     {
-        using (var f = NewForm6())
+        UiThread.Run(() =>
         {
-            Assert.Equal("", f.mainform.ok_flag.Text);
-            f.textBox1.Text = "1-3, 5";
-            Click(f, "btnOK");
-            Assert.Equal(new object[] { 1, 2, 3, 5 }, f.listBox1.Items.Cast<object>().ToArray());
-            Assert.Equal("OK", f.mainform.ok_flag.Text);
-        }
+            using (var f = NewForm6())
+            {
+                Assert.Equal("", f.mainform.ok_flag.Text);
+                f.textBox1.Text = "1-3, 5";
+                Click(f, "btnOK");
+                Assert.Equal(new object[] { 1, 2, 3, 5 }, f.listBox1.Items.Cast<object>().ToArray());
+                Assert.Equal("OK", f.mainform.ok_flag.Text);
+            }
+        });
     }
 
     [Fact]
     public void Form6_InvalidListOrCancelLeavesOkFlagEmpty()
     {
-        using (var f = NewForm6())
+        UiThread.Run(() =>
         {
-            // The error message box is closed as soon as its modal loop runs.
-            var t = new Timer { Interval = 200 };
-            t.Tick += (s, e) => { foreach (Form m in Application.OpenForms.Cast<Form>().ToArray()) if (m != f) m.Close(); };
-            t.Start();
-            foreach (string bad in new[] { "1-x", "5-3" })
+            using (var f = NewForm6())
             {
-                f.textBox1.Text = bad;
-                Click(f, "btnOK");
+                // The error message box is closed as soon as its modal loop runs.
+                var t = new Timer { Interval = 200 };
+                t.Tick += (s, e) => { foreach (Form m in Application.OpenForms.Cast<Form>().ToArray()) if (m != f) m.Close(); };
+                t.Start();
+                foreach (string bad in new[] { "1-x", "5-3" })
+                {
+                    f.textBox1.Text = bad;
+                    Click(f, "btnOK");
+                    Assert.Equal("", f.mainform.ok_flag.Text);
+                    Assert.Empty(f.listBox1.Items);
+                    Assert.NotEqual(DialogResult.OK, f.DialogResult);
+                }
+                t.Stop();
+                Click(f, "btnCancel");
                 Assert.Equal("", f.mainform.ok_flag.Text);
-                Assert.Empty(f.listBox1.Items);
-                Assert.NotEqual(DialogResult.OK, f.DialogResult);
             }
-            t.Stop();
-            Click(f, "btnCancel");
-            Assert.Equal("", f.mainform.ok_flag.Text);
-        }
+        });
     }
 
     [Fact]

@@ -21,13 +21,14 @@ public class MainFormTests : IDisposable
     public MainFormTests()
     {
         Directory.CreateDirectory(dir);
-        form = new MainForm();
-        form.Show();
+        MainForm created = null;
+        UiThread.Run(() => { created = new MainForm(); created.Show(); });
+        form = created;
     }
 
     public void Dispose()
     {
-        form.Dispose();
+        UiThread.Run(form.Dispose);
         try { Directory.Delete(dir, true); } catch { }
     }
 
@@ -67,95 +68,113 @@ public class MainFormTests : IDisposable
     [Fact]
     public void FileList_DropAddsRows_ColumnClickSortsBothWays()
     {
-        Drop(MakePdf("b.pdf", 1, 100), MakePdf("a.pdf", 1, 100));
-        Assert.Equal(2, List.Items.Count);
-        Assert.Equal(new[] { "b.pdf", P("b.pdf") }, new[] { List.Items[0].Text, List.Items[0].SubItems[1].Text });
-        Assert.Equal(File.GetLastWriteTime(P("b.pdf")).ToString("yyyy/MM/dd HH:mm:ss"), List.Items[0].SubItems[2].Text);
+        UiThread.Run(() =>
+        {
+            Drop(MakePdf("b.pdf", 1, 100), MakePdf("a.pdf", 1, 100));
+            Assert.Equal(2, List.Items.Count);
+            Assert.Equal(new[] { "b.pdf", P("b.pdf") }, new[] { List.Items[0].Text, List.Items[0].SubItems[1].Text });
+            Assert.Equal(File.GetLastWriteTime(P("b.pdf")).ToString("yyyy/MM/dd HH:mm:ss"), List.Items[0].SubItems[2].Text);
 
-        Call(form, "listView1_ColumnClick", List, new ColumnClickEventArgs(0));
-        Assert.Equal("a.pdf", List.Items[0].Text);
-        Assert.Equal("ファイル名▲", List.Columns[0].Text);
-        Call(form, "listView1_ColumnClick", List, new ColumnClickEventArgs(0));
-        Assert.Equal("b.pdf", List.Items[0].Text);
-        Assert.Equal("ファイル名▼", List.Columns[0].Text);
+            Call(form, "listView1_ColumnClick", List, new ColumnClickEventArgs(0));
+            Assert.Equal("a.pdf", List.Items[0].Text);
+            Assert.Equal("ファイル名▲", List.Columns[0].Text);
+            Call(form, "listView1_ColumnClick", List, new ColumnClickEventArgs(0));
+            Assert.Equal("b.pdf", List.Items[0].Text);
+            Assert.Equal("ファイル名▼", List.Columns[0].Text);
+        });
     }
 
     [Fact]
     public void Join_FollowsListOrderAfterMoveDown_OrSelectedRowsWithBookmarks()
     {
-        Drop(MakePdf("a.pdf", 2, 100), MakePdf("b.pdf", 1, 300), MakePdf("c.pdf", 1, 500));
-        Select(0);
-        Get<Button>(form, "button1").PerformClick();
-        Select();
-        Click("JoinToolStripMenuItem_Click");
-        Assert.Equal(new[] { 300, 100, 110, 500 }, Widths(P("b_結合.pdf")));
+        UiThread.Run(() =>
+        {
+            Drop(MakePdf("a.pdf", 2, 100), MakePdf("b.pdf", 1, 300), MakePdf("c.pdf", 1, 500));
+            Select(0);
+            Get<Button>(form, "button1").PerformClick();
+            Select();
+            Click("JoinToolStripMenuItem_Click");
+            Assert.Equal(new[] { 300, 100, 110, 500 }, Widths(P("b_結合.pdf")));
 
-        Get<CheckBox>(form, "checkBox1").Checked = true;
-        Select(1, 2);
-        Click("JoinToolStripMenuItem_Click");
-        Assert.Equal(new[] { 100, 110, 500 }, Widths(P("a_結合.pdf")));
-        using (PdfDocument doc = PdfReader.Open(P("a_結合.pdf"), PdfDocumentOpenMode.Import))
-            Assert.Equal(new[] { "a", "c" }, doc.Outlines.Select(o => o.Title).ToArray());
+            Get<CheckBox>(form, "checkBox1").Checked = true;
+            Select(1, 2);
+            Click("JoinToolStripMenuItem_Click");
+            Assert.Equal(new[] { 100, 110, 500 }, Widths(P("a_結合.pdf")));
+            using (PdfDocument doc = PdfReader.Open(P("a_結合.pdf"), PdfDocumentOpenMode.Import))
+                Assert.Equal(new[] { "a", "c" }, doc.Outlines.Select(o => o.Title).ToArray());
+        });
     }
 
     [Fact]
     public void SaveAsProcessedFile_AddsNumberInsteadOfOverwriting()
     {
-        string src = MakePdf("x.pdf", 1, 100);
-        form.SaveAsProcessedFile(src, new byte[] { 1 }, "m", "_s", false);
-        form.SaveAsProcessedFile(src, new byte[] { 2 }, "m", "_s", false);
-        Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(P("x_s.pdf")));
-        Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(P("x_s(1).pdf")));
-        Assert.Equal("m", Get<ToolStripStatusLabel>(form, "statusLabelMessage").Text);
+        UiThread.Run(() =>
+        {
+            string src = MakePdf("x.pdf", 1, 100);
+            form.SaveAsProcessedFile(src, new byte[] { 1 }, "m", "_s", false);
+            form.SaveAsProcessedFile(src, new byte[] { 2 }, "m", "_s", false);
+            Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(P("x_s.pdf")));
+            Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(P("x_s(1).pdf")));
+            Assert.Equal("m", Get<ToolStripStatusLabel>(form, "statusLabelMessage").Text);
+        });
     }
 
     [Fact]
     public void Rotate_LeftTurnsOnlyOddPagesOfTheRange()
     {
-        string src = MakePdf("r.pdf", 4, 100);
-        Call(form, "fnSetPdfRotate", src, 2, 1, 3, "奇数", new System.Collections.Generic.List<int>());
-        using (PdfDocument doc = PdfReader.Open(P("r_回転.pdf"), PdfDocumentOpenMode.Import))
-            Assert.Equal(new[] { 270, 0, 270, 0 }, doc.Pages.Cast<PdfPage>().Select(p => p.Rotate).ToArray());
+        UiThread.Run(() =>
+        {
+            string src = MakePdf("r.pdf", 4, 100);
+            Call(form, "fnSetPdfRotate", src, 2, 1, 3, "奇数", new System.Collections.Generic.List<int>());
+            using (PdfDocument doc = PdfReader.Open(P("r_回転.pdf"), PdfDocumentOpenMode.Import))
+                Assert.Equal(new[] { 270, 0, 270, 0 }, doc.Pages.Cast<PdfPage>().Select(p => p.Rotate).ToArray());
+        });
     }
 
     [Fact]
     public void Compress_And_ExtractImages_WorkOnTheSelectedFile()
     {
-        string png = P("i.png");
-        using (var bmp = new System.Drawing.Bitmap(20, 10)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-        using (PdfDocument doc = new PdfDocument())
+        UiThread.Run(() =>
         {
-            using (var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(doc.AddPage()))
-            using (var img = PdfSharp.Drawing.XImage.FromFile(png))
-                gfx.DrawImage(img, 10, 10, 100, 50);
-            doc.Save(P("img.pdf"));
-        }
-        Drop(P("img.pdf"));
-        Select(0);
-        Click("CompressSizeToolStripMenuItem_Click");
-        Assert.Single(Widths(P("img_軽量化.pdf")));
-        Click("ExtractImagesToolStripMenuItem_Click");
-        Assert.Single(Directory.GetFiles(P("img_抽出画像")));
+            string png = P("i.png");
+            using (var bmp = new System.Drawing.Bitmap(20, 10)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            using (PdfDocument doc = new PdfDocument())
+            {
+                using (var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(doc.AddPage()))
+                using (var img = PdfSharp.Drawing.XImage.FromFile(png))
+                    gfx.DrawImage(img, 10, 10, 100, 50);
+                doc.Save(P("img.pdf"));
+            }
+            Drop(P("img.pdf"));
+            Select(0);
+            Click("CompressSizeToolStripMenuItem_Click");
+            Assert.Single(Widths(P("img_軽量化.pdf")));
+            Click("ExtractImagesToolStripMenuItem_Click");
+            Assert.Single(Directory.GetFiles(P("img_抽出画像")));
+        });
     }
 
     [Fact]
     public void Options_SurviveANewWindow_AndSendOutputToTheChosenFolder()
     {
-        string ini = Path.Combine(Application.StartupPath, "prisara.ini");
-        try
+        UiThread.Run(() =>
         {
-            string outDir = Directory.CreateDirectory(P("out")).FullName;
-            form.GetType().GetField("customOutputDir", Any).SetValue(form, outDir);
-            Get<ToolStripMenuItem>(form, "outputSelectDirToolStripMenuItem").Checked = true;
-            Click("autoNamingToolStripMenuItem_Click");
-            using (MainForm again = new MainForm())
+            string ini = Path.Combine(Application.StartupPath, "prisara.ini");
+            try
             {
-                Assert.True(Get<ToolStripMenuItem>(again, "outputSelectDirToolStripMenuItem").Checked);
-                Assert.False(Get<ToolStripMenuItem>(again, "outputSameDirToolStripMenuItem").Checked);
-                again.SaveAsProcessedFile(MakePdf("o.pdf", 1, 100), new byte[] { 1 }, "m", "_s", false);
-                Assert.True(File.Exists(Path.Combine(outDir, "o_s.pdf")));
+                string outDir = Directory.CreateDirectory(P("out")).FullName;
+                form.GetType().GetField("customOutputDir", Any).SetValue(form, outDir);
+                Get<ToolStripMenuItem>(form, "outputSelectDirToolStripMenuItem").Checked = true;
+                Click("autoNamingToolStripMenuItem_Click");
+                using (MainForm again = new MainForm())
+                {
+                    Assert.True(Get<ToolStripMenuItem>(again, "outputSelectDirToolStripMenuItem").Checked);
+                    Assert.False(Get<ToolStripMenuItem>(again, "outputSameDirToolStripMenuItem").Checked);
+                    again.SaveAsProcessedFile(MakePdf("o.pdf", 1, 100), new byte[] { 1 }, "m", "_s", false);
+                    Assert.True(File.Exists(Path.Combine(outDir, "o_s.pdf")));
+                }
             }
-        }
-        finally { File.Delete(ini); }
+            finally { File.Delete(ini); }
+        });
     }
 }

@@ -39,9 +39,12 @@ namespace prisara.Tests
                     shapes = new List<E.ShapeAnnotation> { new E.ShapeAnnotation { type = "rect", x = 0, y = 0, width = 400, height = 200, borderColor = "#000000", borderWidth = 1, fillColor = "#000000" } } },
                 new E.PageEditInfo { index = 1, rotate = 270, sourcePath = a },
             };
-            byte[] result;
-            using (var form = new MainForm())
-                result = (byte[])typeof(MainForm).GetMethod("BuildVisualEditorPdf", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { pages });
+            byte[] result = null;
+            UiThread.Run(() =>
+            {
+                using (var form = new MainForm())
+                    result = (byte[])typeof(MainForm).GetMethod("BuildVisualEditorPdf", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { pages });
+            });
 
             using (var doc = PdfReader.Open(new MemoryStream(result), PdfDocumentOpenMode.Import))
             {
