@@ -33,8 +33,9 @@ namespace prisara
         }
 
         /// <summary>
-        /// Parses a list such as "1-3,5" into listBox1 (1, 2, 3, 5). An invalid entry or a
-        /// descending range shows a message and keeps the dialog open.
+        /// Parses a list such as "1-3,5" into listBox1 (1, 2, 3, 5). An invalid entry, a
+        /// descending range, or with no list a start page after the end page shows a message and
+        /// keeps the dialog open.
         /// </summary>
         private void btnOK_Click(object sender, EventArgs e)
         {
@@ -54,6 +55,11 @@ namespace prisara
             {
                 listBox1.Items.Clear();
                 MessageBox.Show("ページ指定が正しくありません。(例: 1-3,5)", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (listBox1.Items.Count == 0 && s_num.Value > e_num.Value)
+            {
+                MessageBox.Show("ページ範囲が正しくありません。(開始ページが終了ページより後です)", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             mainform.ok_flag.Text = "OK";

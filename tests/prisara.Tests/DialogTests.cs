@@ -44,7 +44,7 @@ public class DialogTests
     }
 
     [Fact]
-    public void Form6_InvalidListOrCancelLeavesOkFlagEmpty()
+    public void Form6_InvalidListOrRangeOrCancelLeavesOkFlagEmpty()
     {
         UiThread.Run(() =>
         {
@@ -54,7 +54,8 @@ public class DialogTests
                 var t = new Timer { Interval = 200 };
                 t.Tick += (s, e) => { foreach (Form m in Application.OpenForms.Cast<Form>().ToArray()) if (m != f) m.Close(); };
                 t.Start();
-                foreach (string bad in new[] { "1-x", "5-3" })
+                f.s_num.Value = 2; f.e_num.Value = 1; // with no list, the range 2..1 is refused too
+                foreach (string bad in new[] { "1-x", "5-3", "" })
                 {
                     f.textBox1.Text = bad;
                     Click(f, "btnOK");
