@@ -933,10 +933,16 @@ namespace prisara
             }
         }
 
+        // The password that opened each file in this session, tried first the next time.
+        private Dictionary<string, string> openedPasswords = new Dictionary<string, string>();
+
         private PdfDocument OpenPdf(string path, PdfDocumentOpenMode mode)
         {
-            string usedPassword;
-            return PdfUtility.OpenPdf(path, out usedPassword, mode, this, false, "");
+            string usedPassword, password;
+            openedPasswords.TryGetValue(path, out password);
+            PdfDocument doc = PdfUtility.OpenPdf(path, out usedPassword, mode, this, false, password ?? "");
+            openedPasswords[path] = usedPassword;
+            return doc;
         }
 
         /// <summary>

@@ -26,26 +26,30 @@ namespace prisara
         /// </summary>
         public static PdfDocument OpenPdf(string path, out string usedPassword, PdfDocumentOpenMode mode, IWin32Window owner, bool silent, string password)
         {
-            return Open((pwd, provider) => PdfReader.Open(path, pwd, mode, provider), Path.GetFileName(path), out usedPassword, owner, silent, password);
+            return Open((pwd, m, provider) => PdfReader.Open(path, pwd, m, provider), mode, Path.GetFileName(path), out usedPassword, owner, silent, password);
         }
 
         public static PdfDocument OpenPdf(byte[] data, PdfDocumentOpenMode mode, IWin32Window owner)
         {
             string usedPassword;
-            return Open((pwd, provider) => PdfReader.Open(new MemoryStream(data), pwd, mode, provider), "PDF", out usedPassword, owner, false, null);
+            return Open((pwd, m, provider) => PdfReader.Open(new MemoryStream(data), pwd, m, provider), mode, "PDF", out usedPassword, owner, false, null);
         }
 
-        private static PdfDocument Open(Func<string, PdfPasswordProvider, PdfDocument> open, string name, out string usedPassword, IWin32Window owner, bool silent, string password)
+        private static PdfDocument Open(Func<string, PdfDocumentOpenMode, PdfPasswordProvider, PdfDocument> open, PdfDocumentOpenMode mode, string name, out string usedPassword, IWin32Window owner, bool silent, string password)
         {
             string current = password;
             bool retry = false;
             // PDFsharp calls the provider each time the current password does not open the file
             // (or does not allow the requested mode), and tries again with the one it returns.
-            PdfDocument doc = open(password, args =>
+            PdfDocument doc = open(password, mode, args =>
             {
                 if (silent)
                     throw new InvalidOperationException(string.Format("'{0}' を開けません。パスワードが必要か、指定されたパスワードが正しくありません。", name));
-                current = AskPassword(owner, name, retry);
+                // A password that opens the file for reading is the right user password, asked
+                // again only because Modify needs the owner password.
+                bool readable = true;
+                try { open(current, PdfDocumentOpenMode.InformationOnly, null).Dispose(); } catch (PdfReaderException) { readable = false; }
+                current = AskPassword(owner, name, retry, readable);
                 retry = true;
                 args.Password = current;
             });
@@ -53,7 +57,7 @@ namespace prisara
             return doc;
         }
 
-        private static string AskPassword(IWin32Window owner, string name, bool retry)
+        private static string AskPassword(IWin32Window owner, string name, bool retry, bool ownerNeeded)
         {
             using (Form form = new Form())
             {
@@ -66,7 +70,7 @@ namespace prisara
                 //
                 label.AutoSize = true;
                 label.Location = new Point(12, 12);
-                label.Text = (retry ? "パスワードが正しくありません。\n" : "") + string.Format("'{0}' はパスワードで保護されています。\nパスワードを入力してください。", name);
+                label.Text = (ownerNeeded ? "変更にはオーナーパスワードが必要です。\n" : retry ? "パスワードが正しくありません。\n" : "") + string.Format("'{0}' はパスワードで保護されています。\nパスワードを入力してください。", name);
                 //
                 // textBox
                 //

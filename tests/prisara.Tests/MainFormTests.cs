@@ -177,4 +177,56 @@ public class MainFormTests : IDisposable
             finally { File.Delete(ini); }
         });
     }
+
+    /// <summary>Answers each password prompt with the next password, keeping its text, and OKs Form6.</summary>
+    Timer Answer(System.Collections.Generic.List<string> prompts, params string[] passwords)
+    {
+        var t = new Timer { Interval = 200 };
+        t.Tick += (s, e) =>
+        {
+            foreach (Form m in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                if (m is Form6) Get<Button>(m, "btnOK").PerformClick();
+                if (m.Text != "パスワードの入力") continue;
+                prompts.Add(m.Controls[0].Text);
+                if (prompts.Count > passwords.Length) { m.Close(); continue; }
+                m.Controls[1].Text = passwords[prompts.Count - 1];
+                ((Button)m.AcceptButton).PerformClick();
+            }
+        };
+        t.Start();
+        return t;
+    }
+
+    /// <summary>A copy of the file with the user password "u" and the owner password "o".</summary>
+    string Protect(string src, string name)
+    {
+        using (PdfDocument doc = PdfReader.Open(src, PdfDocumentOpenMode.Modify))
+        {
+            doc.SecuritySettings.UserPassword = "u";
+            doc.SecuritySettings.OwnerPassword = "o";
+            doc.Save(P(name));
+        }
+        return P(name);
+    }
+
+    [Fact]
+    public void ProtectedFile_IsAskedOnce_AndForTheOwnerPasswordWithoutCallingTheUserPasswordWrong()
+    {
+        UiThread.Run(() =>
+        {
+            Drop(Protect(MakePdf("a.pdf", 2, 100), "p.pdf"));
+            Select(0);
+            var prompts = new System.Collections.Generic.List<string>();
+            using (Answer(prompts, "u", "u", "o"))
+            {
+                Click("RotateRightToolStripMenuItem_Click");
+                Click("PickOutToolStripMenuItem_Click");
+            }
+            Assert.Equal(3, prompts.Count);
+            Assert.DoesNotContain("正しくありません", prompts[2]);
+            Assert.Equal(new[] { 100, 110 }, Widths(P("p_回転.pdf")));
+            Assert.Equal(new[] { 100, 110 }, Widths(P("p_抽出.pdf")));
+        });
+    }
 }
