@@ -1241,14 +1241,22 @@ namespace prisara
                 SetStatusProgress(i * 100 / files.Count, "電帳法リネーム中: " + Path.GetFileName(files[i]));
                 try
                 {
-                    DenchohoInfo info = await CompliancyUtility.ExtractInfoAsync(files[i]);
+                    // A protected file's password is asked as the other jobs do and handed to PDFium.
+                    using (OpenPdf(files[i], PdfDocumentOpenMode.InformationOnly)) { }
+                    DenchohoInfo info = await CompliancyUtility.ExtractInfoAsync(files[i], openedPasswords[files[i]]);
+                    // ExtractInfoAsync leaves the date empty only when no text could be read.
+                    if (string.IsNullOrEmpty(info.Date))
+                    {
+                        ShowToastNotification("エラー", Path.GetFileName(files[i]) + ": 文字を読み取れなかったため、リネームしませんでした。");
+                        continue;
+                    }
                     CompliancyUtility.RenameFile(info, destDir);
                     CompliancyUtility.UpdateCsvIndex(info);
                     done++;
                 }
                 catch (Exception ex)
                 {
-                    ShowToastNotification("エラー", Path.GetFileName(files[i]) + ": " + ex.Message);
+                    if (!(ex is OperationCanceledException)) ShowToastNotification("エラー", Path.GetFileName(files[i]) + ": " + ex.Message);
                 }
             }
             SetStatusProgress(0);

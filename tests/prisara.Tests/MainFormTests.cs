@@ -229,4 +229,35 @@ public class MainFormTests : IDisposable
             Assert.Equal(new[] { 100, 110 }, Widths(P("p_抽出.pdf")));
         });
     }
+
+    [Fact]
+    public void Denchoho_HandsThePasswordOn_AndSkipsAFileWithNothingRead()
+    {
+        UiThread.Run(() =>
+        {
+            bool ocr = PdfiumUtility.UseTesseractOcr;
+            try
+            {
+                PdfiumUtility.UseTesseractOcr = false;
+                using (var u = new PdfUtilityTests()) Drop(Protect(u.TextPdf("t.pdf", "Date 2024/05/10"), "p.pdf"), MakePdf("blank.pdf", 1, 100));
+                Select(0, 1);
+                var status = Get<ToolStripStatusLabel>(form, "statusLabelMessage");
+                var shown = new System.Collections.Generic.List<string>();
+                status.TextChanged += (s, e) => shown.Add(status.Text);
+                using (Answer(new System.Collections.Generic.List<string>(), "u"))
+                {
+                    Click("denchohoToolStripMenuItem_Click");
+                    for (int i = 0; i < 200 && !status.Text.Contains("件中"); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                }
+                Assert.Equal("2 件中 1 件をリネームし、索引 (CSV) に登録しました。", status.Text);
+                Assert.True(File.Exists(P("2024-05-10__.pdf")));
+                Assert.Contains("blank.pdf: 文字を読み取れなかったため、リネームしませんでした。", shown);
+            }
+            finally
+            {
+                PdfiumUtility.UseTesseractOcr = ocr;
+                File.Delete(Path.Combine(Application.StartupPath, "Index_Searchable.csv"));
+            }
+        });
+    }
 }
