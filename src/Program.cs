@@ -81,6 +81,8 @@ namespace prisara
             List<string> files = new List<string>();
             Dictionary<string, string> o = ParseArgs(args, cmdIndex + 1, files);
             Func<string, string> opt = k => o.ContainsKey(k) ? o[k] : "";
+            // 指定のないプロパティは null で渡し、SetProperties が元の値を残すようにする（"" は消去）。
+            Func<string, string> optOrNull = k => o.ContainsKey(k) ? o[k] : null;
             try
             {
                 if (files.Count == 0) throw new ArgumentException("対象ファイルが指定されていません。");
@@ -118,7 +120,7 @@ namespace prisara
                             outputs = PdfCliHelper.PdfToImages(file, opt("/outdir"), o.ContainsKey("/dpi") ? double.Parse(opt("/dpi"), System.Globalization.CultureInfo.InvariantCulture) : 300.0, o.ContainsKey("/format") ? opt("/format") : "png", opt("/in_pwd"));
                             break;
                         case "/prop":
-                        case "/property": outputs.Add(PdfCliHelper.SetProperties(file, opt("/title"), opt("/author"), opt("/subject"), opt("/keywords"), opt("/out"), opt("/in_pwd"))); break;
+                        case "/property": outputs.Add(PdfCliHelper.SetProperties(file, optOrNull("/title"), optOrNull("/author"), optOrNull("/subject"), optOrNull("/keywords"), opt("/out"), opt("/in_pwd"))); break;
                         case "/extract_text": outputs.Add(PdfCliHelper.ExtractText(file, opt("/out"), opt("/in_pwd"))); break;
                         case "/extract": outputs = PdfCliHelper.ExtractImages(file, opt("/outdir"), opt("/in_pwd")); break;
                         case "/export_bookmarks": outputs.Add(PdfCliHelper.ExportBookmarks(file, opt("/out"), o.ContainsKey("/format") ? opt("/format") : "xml", opt("/in_pwd"))); break;

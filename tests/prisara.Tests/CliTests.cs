@@ -99,9 +99,11 @@ namespace prisara.Tests
         {
             string a = MakePdf("a.pdf", 1);
             Assert.Equal(0, Run("/silent", "/prop", "/title", "請求書", "/author", "山田", "/out", P("p.pdf"), a));
-            using (PdfDocument doc = PdfReader.Open(P("p.pdf"), PdfDocumentOpenMode.Import))
+            // Options left out keep the file's values.
+            Assert.Equal(0, Run("/silent", "/prop", "/title", "見積書", "/out", P("p2.pdf"), P("p.pdf")));
+            using (PdfDocument doc = PdfReader.Open(P("p2.pdf"), PdfDocumentOpenMode.Import))
             {
-                Assert.Equal("請求書", doc.Info.Title);
+                Assert.Equal("見積書", doc.Info.Title);
                 Assert.Equal("山田", doc.Info.Author);
             }
         }
