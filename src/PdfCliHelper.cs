@@ -142,12 +142,29 @@ namespace prisara
         public static void AddImageToPdfDocument(PdfDocument doc, string imgPath)
         {
             PdfPage page = doc.AddPage();
-            using (XImage xImg = XImage.FromFile(imgPath))
+            XImage xImg;
+            // PDFsharp's own loader takes only JPEG, BMP and 8-bit PNG types and refuses others (GIF,
+            // TIFF, 1-, 2- and 16-bit PNGs); those are loaded with System.Drawing and handed over as a
+            // PNG, which keeps no resolution, so the picture's own resolution then sets the page size.
+            double dpiX = 72, dpiY = 72;
+            try { xImg = XImage.FromFile(imgPath); }
+            catch (InvalidOperationException)
+            {
+                MemoryStream png = new MemoryStream();
+                using (System.Drawing.Image img = System.Drawing.Image.FromFile(imgPath))
+                {
+                    img.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    dpiX = img.HorizontalResolution;
+                    dpiY = img.VerticalResolution;
+                }
+                xImg = XImage.FromStream(png);
+            }
+            using (xImg)
             {
                 // The page takes the image's size in points, so the image fills the page at its
                 // natural resolution with no margins.
-                page.Width = XUnit.FromPoint(xImg.PointWidth);
-                page.Height = XUnit.FromPoint(xImg.PointHeight);
+                page.Width = XUnit.FromPoint(xImg.PointWidth * 72 / dpiX);
+                page.Height = XUnit.FromPoint(xImg.PointHeight * 72 / dpiY);
                 using (XGraphics gfx = XGraphics.FromPdfPage(page))
                 {
                     gfx.DrawImage(xImg, 0, 0, page.Width, page.Height);

@@ -54,6 +54,16 @@ namespace prisara.Tests
         }
 
         [Fact]
+        public void Combine_TakesPicturesPdfSharpRefuses()
+        {
+            using (var gif = new System.Drawing.Bitmap(40, 20)) gif.Save(P("g.gif"), System.Drawing.Imaging.ImageFormat.Gif);
+            // A 40x20 PNG of 1-bit gray, as a black-and-white scan.
+            File.WriteAllBytes(P("bw.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAACgAAAAUAQAAAADXPUIWAAAAEUlEQVQI12NgYOD//5+B7iQAYispBUh5Hj8AAAAASUVORK5CYII="));
+            Assert.Equal(0, Run("/silent", "/combine", "/out", P("m.pdf"), P("g.gif"), P("bw.png")));
+            Assert.Equal(new[] { 30, 30 }, Widths(P("m.pdf")));
+        }
+
+        [Fact]
         public void Split_WritesOnePdfPerPage()
         {
             string a = MakePdf("a.pdf", 3);
