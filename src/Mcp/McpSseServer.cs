@@ -338,7 +338,9 @@ namespace prisara.Mcp
                     await Task.Delay(15000);
                     try
                     {
-                        await writer.WriteAsync(": ping\n\n");
+                        // Replies from POSTs write to the same stream; the lock on the writer lets
+                        // only one write go at a time.
+                        lock (writer) writer.Write(": ping\n\n");
                     }
                     catch
                     {
@@ -398,8 +400,9 @@ namespace prisara.Mcp
                     {
                         // The serialized response has no line breaks, because formatting is set to
                         // none, so it fits in a single SSE data line.
-                        await sseWriter.WriteAsync($"event: message\ndata: {rpcResponse}\n\n");
-                        await sseWriter.FlushAsync();
+                        // Requests in flight together reply on the one stream, so each write
+                        // (flushed by AutoFlush) holds the writer's lock, as the keep-alive does.
+                        lock (sseWriter) sseWriter.Write($"event: message\ndata: {rpcResponse}\n\n");
                     }
                 }
                 catch (Exception ex)

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -60,6 +63,40 @@ namespace prisara.Tests
             Assert.Equal("Created: " + Path.Combine("out", "m.pdf"), (string)result["content"][0]["text"]);
             using (PdfDocument doc = PdfReader.Open(Path.Combine(_dir, "out", "m.pdf"), PdfDocumentOpenMode.Import))
                 Assert.Equal(3, doc.PageCount);
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void Sse_ParallelRequestsOnOneSession_AllAnswer()
+        {
+            var server = new McpSseServer(_dir, FreePort());
+            Assert.True(server.Start(out _));
+            try
+            {
+                string root = "http://127.0.0.1:" + server.ActualPort;
+                ServicePointManager.FindServicePoint(new Uri(root)).ConnectionLimit = 30;
+                var sse = new StreamReader(WebRequest.Create(root + "/sse").GetResponse().GetResponseStream());
+                Assert.Equal("event: endpoint", sse.ReadLine());
+                string endpoint = sse.ReadLine().Substring("data: ".Length);
+                string[] methods = { "tools/list", "resources/list", "ping" };
+                Task.WaitAll(Enumerable.Range(0, 20).Select(i => new WebClient().UploadStringTaskAsync(root + endpoint, "{\"jsonrpc\":\"2.0\",\"id\":" + i + ",\"method\":\"" + methods[i % 3] + "\"}")).ToArray());
+                Task<int> replies = Task.Run(() =>
+                {
+                    int n = 0;
+                    for (string line; n < 20 && (line = sse.ReadLine()) != null;) if (line.StartsWith("data: {")) n++;
+                    return n;
+                });
+                Assert.Equal(20, replies.Wait(20000) ? replies.Result : -1);
+            }
+            finally { server.Stop(); }
         }
 
         [Fact]
