@@ -134,10 +134,10 @@ namespace prisara.Mcp
                     successfullyBound = true;
                     break;
                 }
-                catch (HttpListenerException)
+                catch (Exception ex) when (ex is HttpListenerException || ex is System.Net.Sockets.SocketException)
                 {
-                    // Only HttpListenerException, such as a port already in use or access denied,
-                    // moves on to the next port; any other exception propagates.
+                    // A port already in use or access denied moves on to the next port: Windows
+                    // throws HttpListenerException, Mono SocketException. Any other exception propagates.
                     currentPort++; // Increment until bound
                     continue;
                 }

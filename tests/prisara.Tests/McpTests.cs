@@ -100,6 +100,21 @@ namespace prisara.Tests
         }
 
         [Fact]
+        public void Sse_TakenPort_MovesToTheNextPort()
+        {
+            var taken = new TcpListener(IPAddress.Loopback, FreePort());
+            taken.Start();
+            int port = ((IPEndPoint)taken.LocalEndpoint).Port;
+            var server = new McpSseServer(_dir, port);
+            try
+            {
+                Assert.True(server.Start(out _));
+                Assert.True(server.ActualPort > port);
+            }
+            finally { server.Stop(); taken.Stop(); }
+        }
+
+        [Fact]
         public void ErrorPaths_ComeBackAsErrorResults()
         {
             var server = new McpServer(_dir);
