@@ -921,7 +921,13 @@ namespace prisara
             // The jump-list tasks run once the window is shown.
             if (Array.IndexOf(StartupArgs, "/jump_optimize") >= 0)
             {
-                this.BeginInvoke(new MethodInvoker(() => toolStripDropDownButtonCompress.ShowDropDown()));
+                // The compress menu works on the selected rows, so the files it starts with (or chose) are selected.
+                this.BeginInvoke(new MethodInvoker(() =>
+                {
+                    if (files.Count == 0 && openFileDialog1.ShowDialog(this) == DialogResult.OK) AddFiles(openFileDialog1.FileNames);
+                    foreach (ListViewItem item in listView1.Items) item.Selected = true;
+                    toolStripDropDownButtonCompress.ShowDropDown();
+                }));
             }
             else if (Array.IndexOf(StartupArgs, "/jump_extract") >= 0)
             {

@@ -260,4 +260,21 @@ public class MainFormTests : IDisposable
             }
         });
     }
+
+    [Fact]
+    public void JumpOptimize_SelectsTheFileItStartsWith()
+    {
+        UiThread.Run(() =>
+        {
+            using (MainForm jump = new MainForm { StartupArgs = new[] { "/jump_optimize", MakePdf("j.pdf", 1, 100) } })
+            {
+                jump.Show();
+                Application.DoEvents();
+                Call(jump, "CompressQualityToolStripMenuItem_Click", null, EventArgs.Empty);
+                // The dropped-down menu is closed: left open with its window gone, the next tests hang.
+                Get<ToolStripDropDownButton>(jump, "toolStripDropDownButtonCompress").HideDropDown();
+                Assert.Single(Widths(P("j_軽量化.pdf")));
+            }
+        });
+    }
 }
