@@ -520,7 +520,7 @@ namespace prisara
             // 
             // openFileDialog1
             // 
-            this.openFileDialog1.Filter = "PDF・画像ファイル|*.pdf;*.jpg;*.jpeg;*.png;*.bmp|PDFファイル (*.pdf)|*.pdf|すべてのファイル (*.*)|*.*";
+            this.openFileDialog1.Filter = "PDFファイル (*.pdf)|*.pdf|すべてのファイル (*.*)|*.*";
             this.openFileDialog1.Multiselect = true;
             this.openFileDialog1.Title = "対象ファイルを追加";
             // 

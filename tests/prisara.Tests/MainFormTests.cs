@@ -262,7 +262,7 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void JumpOptimize_SelectsTheFileItStartsWith()
+    public void JumpOptimize_SelectsTheFileItStartsWith_AddDialogOffersPdfFirst()
     {
         UiThread.Run(() =>
         {
@@ -274,6 +274,7 @@ public class MainFormTests : IDisposable
                 // The dropped-down menu is closed: left open with its window gone, the next tests hang.
                 Get<ToolStripDropDownButton>(jump, "toolStripDropDownButtonCompress").HideDropDown();
                 Assert.Single(Widths(P("j_軽量化.pdf")));
+                Assert.Equal("*.pdf", Get<OpenFileDialog>(jump, "openFileDialog1").Filter.Split('|')[1]);
             }
         });
     }
