@@ -207,10 +207,11 @@ namespace prisara
         /// <summary>
         /// Reads key=value lines from prisara.ini beside the executable. Unknown keys are ignored,
         /// and so is any line without exactly one '='. If the file is missing or unreadable, the
-        /// designer defaults stay in place.
+        /// designer defaults stay in place, and the OCR item shows the OCR flag in force.
         /// </summary>
         private void LoadSettings()
         {
+            useTesseractOcrToolStripMenuItem.Checked = PdfiumUtility.UseTesseractOcr;
             try
             {
                 string iniPath = Path.Combine(Application.StartupPath, "prisara.ini");

@@ -278,4 +278,21 @@ public class MainFormTests : IDisposable
             }
         });
     }
+
+    [Fact]
+    public void FirstStart_OcrItemShowsTheFlagInForce()
+    {
+        UiThread.Run(() =>
+        {
+            bool saved = PdfiumUtility.UseTesseractOcr;
+            try
+            {
+                // In force as when Tesseract is installed; no prisara.ini is beside the test host.
+                PdfiumUtility.UseTesseractOcr = true;
+                using (MainForm again = new MainForm())
+                    Assert.Equal(PdfiumUtility.UseTesseractOcr, Get<ToolStripMenuItem>(again, "useTesseractOcrToolStripMenuItem").Checked);
+            }
+            finally { PdfiumUtility.UseTesseractOcr = saved; }
+        });
+    }
 }
