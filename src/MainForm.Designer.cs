@@ -547,6 +547,7 @@ namespace prisara
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "prisara";
             this.Load += new EventHandler(this.MainForm_Load);
+            this.FormClosed += new FormClosedEventHandler(this.MainForm_FormClosed);
             this.menuStrip1.ResumeLayout(false);
             this.menuStrip1.PerformLayout();
             this.toolStrip1.ResumeLayout(false);

@@ -1001,6 +1001,15 @@ namespace prisara
             }
         }
 
+        // Left to its finalizer after the message loop has ended, the notify icon ends the process
+        // with an ObjectDisposedException under Mono, so it is hidden and disposed with the window.
+        private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            if (notifyIcon1 == null) return;
+            notifyIcon1.Visible = false;
+            notifyIcon1.Dispose();
+        }
+
         public void UpdateTaskbarProgress(int value, int max, Microsoft.WindowsAPICodePack.Taskbar.TaskbarProgressBarState state)
         {
             if (!Microsoft.WindowsAPICodePack.Taskbar.TaskbarManager.IsPlatformSupported) return;

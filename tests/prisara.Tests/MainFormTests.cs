@@ -280,7 +280,7 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void FirstStart_OcrItemShowsTheFlagInForce()
+    public void FirstStart_OcrItemShowsTheFlagInForce_CloseDisposesTheNotifyIcon()
     {
         UiThread.Run(() =>
         {
@@ -293,6 +293,12 @@ public class MainFormTests : IDisposable
                     Assert.Equal(PdfiumUtility.UseTesseractOcr, Get<ToolStripMenuItem>(again, "useTesseractOcrToolStripMenuItem").Checked);
             }
             finally { PdfiumUtility.UseTesseractOcr = saved; }
+
+            form.ShowToastNotification("処理完了", "m");
+            NotifyIcon icon = Get<NotifyIcon>(form, "notifyIcon1");
+            form.Close();
+            Assert.False(icon.Visible);
+            Assert.Null(icon.Site);
         });
     }
 }
