@@ -81,11 +81,11 @@ namespace prisara
         }
 
         /// <summary>
-        /// MCPクライアントの設定に書く stdio サーバーの起動コマンドを表示する。
+        /// MCPクライアントの設定に書く stdio サーバーの起動コマンドを表示する。Mono で動いているときは mono から起動する。
         /// </summary>
         private void UpdateCommandLine()
         {
-            this.txtCommand.Text = "\"" + Application.ExecutablePath + "\" /mcp /workspace \"" + this.txtWorkspace.Text + "\"" + (this.chkReadOnly.Checked ? " /readonly" : "");
+            this.txtCommand.Text = (Type.GetType("Mono.Runtime") != null ? "mono " : "") + "\"" + Application.ExecutablePath + "\" /mcp /workspace \"" + this.txtWorkspace.Text + "\"" + (this.chkReadOnly.Checked ? " /readonly" : "");
         }
 
         private void btnStartStop_Click(object sender, EventArgs e)

@@ -79,4 +79,17 @@ public class DialogTests
         Array.Sort(items, new ListViewItemComparer(1, SortOrder.Descending));
         Assert.Equal("c b a", string.Join(" ", items.Select(i => i.SubItems[1].Text)));
     }
+
+    [Fact]
+    public void McpSetup_CommandStartsWithMonoUnderMono()
+    {
+        UiThread.Run(() =>
+        {
+            using (var f = new FormMcpSetup())
+            {
+                typeof(Form).GetMethod("OnLoad", Any).Invoke(f, new object[] { EventArgs.Empty });
+                Assert.StartsWith("mono \"" + Application.ExecutablePath + "\" /mcp /workspace", ((TextBox)f.GetType().GetField("txtCommand", Any).GetValue(f)).Text);
+            }
+        });
+    }
 }
