@@ -34,8 +34,8 @@ namespace prisara
 
         /// <summary>
         /// Parses a list such as "1-3,5" into listBox1 (1, 2, 3, 5). An invalid entry, a
-        /// descending range, or with no list a start page after the end page shows a message and
-        /// keeps the dialog open.
+        /// descending range, or with no list a start page after a shown end page shows a message
+        /// and keeps the dialog open.
         /// </summary>
         private void btnOK_Click(object sender, EventArgs e)
         {
@@ -57,7 +57,7 @@ namespace prisara
                 MessageBox.Show("ページ指定が正しくありません。(例: 1-3,5)", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            if (listBox1.Items.Count == 0 && s_num.Value > e_num.Value)
+            if (listBox1.Items.Count == 0 && e_num.Visible && s_num.Value > e_num.Value)
             {
                 MessageBox.Show("ページ範囲が正しくありません。(開始ページが終了ページより後です)", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;

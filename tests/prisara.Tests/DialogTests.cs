@@ -17,7 +17,7 @@ public class DialogTests
         GC.SuppressFinalize(main);
         main.ok_flag = new Label { Text = "OK" };
         var f = new Form6 { mainform = main };
-        typeof(Form).GetMethod("OnLoad", Any).Invoke(f, new object[] { EventArgs.Empty });
+        f.Show(); // shown as by ShowDialog, so e_num.Visible answers as it does for the user
         return f;
     }
 

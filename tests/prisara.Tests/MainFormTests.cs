@@ -132,6 +132,33 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void AddPage_InsertsTheSecondFileAfterTheChosenPosition()
+    {
+        UiThread.Run(() =>
+        {
+            Drop(MakePdf("a.pdf", 5, 100), MakePdf("b.pdf", 1, 300));
+            Select(0, 1);
+            // Position 3 is entered once, and OK is clicked outside the tick so a refusal's message
+            // box and the dialog are closed by the next ticks.
+            bool entered = false;
+            var t = new Timer { Interval = 200 };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form m in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    if (m == form) continue;
+                    if (m is Form6 && !entered) { entered = true; ((Form6)m).s_num.Value = 3; m.BeginInvoke(new MethodInvoker(Get<Button>(m, "btnOK").PerformClick)); }
+                    else m.Close();
+                }
+            };
+            t.Start();
+            Click("AddPageToolStripMenuItem_Click");
+            t.Dispose();
+            Assert.Equal(new[] { 100, 110, 120, 300, 130, 140 }, Widths(P("a_追加.pdf")));
+        });
+    }
+
+    [Fact]
     public void Compress_And_ExtractImages_WorkOnTheSelectedFile()
     {
         UiThread.Run(() =>
