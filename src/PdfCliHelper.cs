@@ -693,14 +693,11 @@ namespace prisara
             if (!Directory.Exists(outDir))
                 Directory.CreateDirectory(outDir);
 
-            // The rasterizer's output extension is not controlled here; the format argument only
-            // chooses which files are collected afterward.
-            PdfiumUtility.RasterizePdfAsync(file, outDir, dpi, false, password).GetAwaiter().GetResult();
-
             string ext = format.ToLowerInvariant().TrimStart('.');
-            // Any format other than jpg or jpeg is treated as png.
-            if (ext != "jpg" && ext != "jpeg")
-                ext = "png";
+            // Any format other than jpg or jpeg is treated as png; both JPEG names write .jpg files.
+            ext = (ext == "jpg" || ext == "jpeg") ? "jpg" : "png";
+
+            PdfiumUtility.RasterizePdfAsync(file, outDir, dpi, ext == "jpg", password).GetAwaiter().GetResult();
 
             List<string> imageFiles = new List<string>();
             // Every matching file in the folder is returned, including images that were there

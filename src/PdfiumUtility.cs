@@ -24,9 +24,8 @@ namespace prisara
         public static bool UseTesseractOcr = TesseractRunner.IsInstalled;
 
         /// <summary>
-        /// 各ページを dpi の PNG にして outDir に保存する（名前は &lt;PDF名&gt;_001.png ...）。
+        /// 各ページを dpi の PNG（saveAsJpeg なら JPEG）にして outDir に保存する（名前は &lt;PDF名&gt;_001.png ...）。
         /// </summary>
-        /// <param name="saveAsJpeg">呼び出し元は常に false（PNG のみ書き出す）。</param>
         public static Task RasterizePdfAsync(string pdfPath, string outDir, double dpi, bool saveAsJpeg, string password)
         {
             return Task.Run(() =>
@@ -40,7 +39,7 @@ namespace prisara
                         using (Bitmap bmp = ToBitmap(page))
                         {
                             bmp.SetResolution((float)dpi, (float)dpi);
-                            bmp.Save(Path.Combine(outDir, string.Format("{0}_{1:D3}.png", name, i + 1)), ImageFormat.Png);
+                            bmp.Save(Path.Combine(outDir, string.Format("{0}_{1:D3}.{2}", name, i + 1, saveAsJpeg ? "jpg" : "png")), saveAsJpeg ? ImageFormat.Jpeg : ImageFormat.Png);
                         }
                     }
                 }
