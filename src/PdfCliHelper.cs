@@ -866,9 +866,9 @@ namespace prisara
                         if (data == null || data.Length == 0) continue;
 
                         string ext = ".png";
-                        // DCT data is JPEG, so it is written as it is. Other filters are tried
-                        // through Bitmap and usually fail, so the raw bytes are saved under a .png
-                        // name.
+                        // DCT data is JPEG, so it is written as it is. 8-bit RGB and gray pixels
+                        // are decoded into a PNG; other data is tried through Bitmap, and what it
+                        // cannot read is saved as raw bytes under a .png name.
                         if (filter == "/DCTDecode") ext = ".jpg";
 
                         string imgPath = Path.Combine(outDir, string.Format("image_{0:D4}{1}", imgCounter++, ext));
@@ -883,7 +883,7 @@ namespace prisara
                             {
                                 using (MemoryStream ms = new MemoryStream(data))
                                 {
-                                    using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(ms))
+                                    using (System.Drawing.Bitmap bmp = PdfUtility.DecodeRawImage(obj) ?? new System.Drawing.Bitmap(ms))
                                     {
                                         bmp.Save(imgPath, System.Drawing.Imaging.ImageFormat.Png);
                                         outFiles.Add(imgPath);

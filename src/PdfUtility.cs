@@ -211,9 +211,7 @@ namespace prisara
             int comps = ColorComponents(img.Elements.GetValue("/ColorSpace"));
             if (comps == 0) return;
             int w = img.Elements.GetInteger("/Width"), h = img.Elements.GetInteger("/Height");
-            PdfItem filterItem = img.Elements.GetValue("/Filter");
-            PdfArray filterArray = filterItem as PdfArray;
-            string filter = filterArray != null ? (filterArray.Elements.Count == 1 ? filterArray.Elements.GetName(0) : "") : img.Elements.GetName("/Filter");
+            string filter = FilterName(img);
             byte[] original = img.Stream.Value;
 
             Bitmap source;
@@ -223,27 +221,7 @@ namespace prisara
                 jpegStream = new MemoryStream(original);
                 source = new Bitmap(jpegStream);
             }
-            else if ((filter == "/FlateDecode" || filter == "") && !img.Elements.ContainsKey("/DecodeParms") && img.Elements.GetInteger("/BitsPerComponent") == 8)
-            {
-                byte[] raw = filter == "" ? original : img.Stream.UnfilteredValue;
-                if (raw == null || raw.Length < w * h * comps) return;
-                source = new Bitmap(w, h, PixelFormat.Format24bppRgb);
-                BitmapData bd = source.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
-                byte[] row = new byte[bd.Stride];
-                for (int y = 0; y < h; y++)
-                {
-                    for (int x = 0; x < w; x++)
-                    {
-                        int s = (y * w + x) * comps;
-                        row[x * 3 + 2] = raw[s];
-                        row[x * 3 + 1] = raw[s + comps / 3];
-                        row[x * 3] = raw[s + (comps / 3) * 2];
-                    }
-                    Marshal.Copy(row, 0, bd.Scan0 + y * bd.Stride, bd.Stride);
-                }
-                source.UnlockBits(bd);
-            }
-            else return;
+            else if ((source = DecodeRawImage(img)) == null) return;
 
             byte[] jpeg;
             int w2 = w, h2 = h;
@@ -283,6 +261,43 @@ namespace prisara
             img.Elements["/BitsPerComponent"] = new PdfInteger(8);
             img.Elements["/ColorSpace"] = new PdfName("/DeviceRGB");
             img.Elements["/Length"] = new PdfInteger(jpeg.Length);
+        }
+
+        /// <summary>
+        /// 8 ビットの DeviceRGB / DeviceGray 画像（FlateDecode か無圧縮、/DecodeParms なし）を 24 ビットの Bitmap にする。
+        /// それ以外の画像は null。
+        /// </summary>
+        internal static Bitmap DecodeRawImage(PdfDictionary img)
+        {
+            int comps = ColorComponents(img.Elements.GetValue("/ColorSpace"));
+            int w = img.Elements.GetInteger("/Width"), h = img.Elements.GetInteger("/Height");
+            string filter = FilterName(img);
+            if (comps == 0 || (filter != "/FlateDecode" && filter != "") || img.Elements.ContainsKey("/DecodeParms") || img.Elements.GetInteger("/BitsPerComponent") != 8) return null;
+            byte[] raw = filter == "" ? img.Stream.Value : img.Stream.UnfilteredValue;
+            if (raw == null || raw.Length < w * h * comps) return null;
+            Bitmap source = new Bitmap(w, h, PixelFormat.Format24bppRgb);
+            BitmapData bd = source.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+            byte[] row = new byte[bd.Stride];
+            for (int y = 0; y < h; y++)
+            {
+                for (int x = 0; x < w; x++)
+                {
+                    int s = (y * w + x) * comps;
+                    row[x * 3 + 2] = raw[s];
+                    row[x * 3 + 1] = raw[s + comps / 3];
+                    row[x * 3] = raw[s + (comps / 3) * 2];
+                }
+                Marshal.Copy(row, 0, bd.Scan0 + y * bd.Stride, bd.Stride);
+            }
+            source.UnlockBits(bd);
+            return source;
+        }
+
+        /// <summary>画像のフィルタ名。無圧縮と、2 つ以上のフィルタの並びは ""。</summary>
+        private static string FilterName(PdfDictionary img)
+        {
+            PdfArray filterArray = img.Elements.GetValue("/Filter") as PdfArray;
+            return filterArray != null ? (filterArray.Elements.Count == 1 ? filterArray.Elements.GetName(0) : "") : img.Elements.GetName("/Filter");
         }
 
         /// <summary>DeviceRGB / DeviceGray（ICCBased の N=3 / N=1 を含む）の成分数。それ以外は 0（再圧縮しない）。</summary>

@@ -64,6 +64,24 @@ namespace prisara.Tests
         }
 
         [Fact]
+        public void ExtractImages_KeepsJpegBytes_AndDecodesFlatePixelsIntoPng()
+        {
+            using (var bmp = new System.Drawing.Bitmap(30, 20))
+            {
+                bmp.SetPixel(3, 2, System.Drawing.Color.Red);
+                bmp.Save(P("c.png"), System.Drawing.Imaging.ImageFormat.Png);
+                bmp.Save(P("p.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
+            // A 6x4 PNG of 8-bit gray (pixel x, y = 40x + 10y), as a gray scan.
+            File.WriteAllBytes(P("g.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAYAAAAECAAAAACIbxGfAAAAJUlEQVR42mNg0AioWHCCgcsoqmnVJQYRm5SeLXcY5Nzypu17BgCD6ArJ3MmZlgAAAABJRU5ErkJggg=="));
+            Assert.Equal(0, Run("/silent", "/combine", "/out", P("m.pdf"), P("p.jpg"), P("c.png"), P("g.png")));
+            Assert.Equal(0, Run("/silent", "/extract", "/outdir", P("x"), P("m.pdf")));
+            Assert.Equal(File.ReadAllBytes(P("p.jpg")), File.ReadAllBytes(P("x/image_0001.jpg")));
+            using (var c = new System.Drawing.Bitmap(P("x/image_0002.png"))) Assert.Equal(System.Drawing.Color.Red.ToArgb(), c.GetPixel(3, 2).ToArgb());
+            using (var g = new System.Drawing.Bitmap(P("x/image_0003.png"))) Assert.Equal(230, g.GetPixel(5, 3).R);
+        }
+
+        [Fact]
         public void Split_WritesOnePdfPerPage()
         {
             string a = MakePdf("a.pdf", 3);
