@@ -1286,7 +1286,9 @@ namespace prisara
                 string tempPath = Path.GetTempFileName();
                 try
                 {
-                    PdfUtility.CompressPdf(path, tempPath, mode, (cur, total) => SetStatusProgress(total > 0 ? cur * 100 / total : 0, "軽量化圧縮中..."));
+                    // A protected file's password is asked as the other jobs do and handed on.
+                    using (OpenPdf(path, PdfDocumentOpenMode.Modify)) { }
+                    PdfUtility.CompressPdf(path, tempPath, mode, (cur, total) => SetStatusProgress(total > 0 ? cur * 100 / total : 0, "軽量化圧縮中..."), openedPasswords[path]);
                     SaveAsProcessedFile(path, File.ReadAllBytes(tempPath), "軽量化圧縮を完了しました。", "_軽量化");
                 }
                 catch (Exception ex)
@@ -1319,12 +1321,13 @@ namespace prisara
             {
                 try
                 {
+                    using (OpenPdf(path, PdfDocumentOpenMode.InformationOnly)) { }
                     string outDir = Path.Combine(OutputDirFor(path), Path.GetFileNameWithoutExtension(path) + "_抽出画像");
-                    count += PdfCliHelper.ExtractImages(path, outDir).Count;
+                    count += PdfCliHelper.ExtractImages(path, outDir, openedPasswords[path]).Count;
                 }
                 catch (Exception ex)
                 {
-                    ShowToastNotification("エラー", ex.Message);
+                    if (!(ex is OperationCanceledException)) ShowToastNotification("エラー", ex.Message);
                 }
             }
             ShowToastNotification("処理完了", count + " 個の画像を抽出しました。");

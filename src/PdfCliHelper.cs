@@ -647,7 +647,7 @@ namespace prisara
             }
 
             // まずC#標準のCompressPdfで最適化保存
-            PdfUtility.CompressPdf(file, outputFile, mode, null);
+            PdfUtility.CompressPdf(file, outputFile, mode, null, password);
 
             // さらに線形化（Web向け最適化）をqpdfで実施
             string qpdfPath = FindQpdfPath();

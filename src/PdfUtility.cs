@@ -171,11 +171,12 @@ namespace prisara
         /// <summary>
         /// PDF を軽量化して output に保存する。全モードでストリームを圧縮し、画像は JPEG に再圧縮する
         /// （Quality: 解像度を保ち高画質、Size: 縮小して低画質、BwScan: グレースケール）。小さくならない画像は元のまま。
+        /// 保護された PDF は password（変更できるオーナーパスワード）で開く。
         /// </summary>
-        public static void CompressPdf(string input, string output, CompressionMode mode, Action<int, int> progress)
+        public static void CompressPdf(string input, string output, CompressionMode mode, Action<int, int> progress, string password)
         {
             string usedPassword;
-            using (PdfDocument doc = OpenPdf(input, out usedPassword, PdfDocumentOpenMode.Modify, null, true, ""))
+            using (PdfDocument doc = OpenPdf(input, out usedPassword, PdfDocumentOpenMode.Modify, null, true, password))
             {
                 doc.Options.FlateEncodeMode = PdfFlateEncodeMode.BestCompression;
                 doc.Options.CompressContentStreams = true;

@@ -178,6 +178,19 @@ public class MainFormTests : IDisposable
             Assert.Single(Widths(P("img_軽量化.pdf")));
             Click("ExtractImagesToolStripMenuItem_Click");
             Assert.Single(Directory.GetFiles(P("img_抽出画像")));
+
+            // A protected file: the owner password is asked once, and both jobs open the file with it.
+            Drop(Protect(P("img.pdf"), "p.pdf"));
+            Select(1);
+            var prompts = new System.Collections.Generic.List<string>();
+            using (Answer(prompts, "o"))
+            {
+                Click("CompressSizeToolStripMenuItem_Click");
+                Click("ExtractImagesToolStripMenuItem_Click");
+            }
+            Assert.Single(prompts);
+            Assert.Single(Widths(P("p_軽量化.pdf")));
+            Assert.Single(Directory.GetFiles(P("p_抽出画像")));
         });
     }
 
