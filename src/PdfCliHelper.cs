@@ -444,6 +444,8 @@ namespace prisara
 
                     List<string> qArgs = new List<string>();
                     qArgs.Add("--linearize");
+                    // A protected input is opened with its password, as fnSetPdfPassword does.
+                    if (!string.IsNullOrEmpty(inPassword)) qArgs.Add("--password=\"" + EscapeArgValue(inPassword) + "\"");
                     qArgs.Add("--encrypt");
                     // Passwords are escaped and wrapped in quotes so spaces and quotes reach qpdf
                     // as one argument.
@@ -491,15 +493,16 @@ namespace prisara
 
             // qpdfが見つからない場合やRC4暗号化の場合、PDFsharpを用いて暗号化
             string tempPath;
-            // This path opens the file with inPassword, while the qpdf path above passes no input
-            // password to qpdf.
+            // This path opens the file with inPassword, as the qpdf path above does.
             using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Modify, null, true, inPassword))
             {
                 PdfSecuritySettings sec = doc.SecuritySettings;
                 // Empty values leave any password already held in the settings unchanged instead
-                // of clearing it.
+                // of clearing it. With neither given, a random owner password (as in the AES-256
+                // branch) makes PDFsharp encrypt, so the restrictions are kept.
                 if (!string.IsNullOrEmpty(userPwd)) sec.UserPassword = userPwd;
                 if (!string.IsNullOrEmpty(ownerPwd)) sec.OwnerPassword = ownerPwd;
+                else if (string.IsNullOrEmpty(userPwd)) sec.OwnerPassword = Guid.NewGuid().ToString("N");
 
                 sec.PermitPrint = allowPrint;
                 sec.PermitExtractContent = allowCopy;

@@ -122,6 +122,40 @@ namespace prisara.Tests
             Assert.Equal(new[] { 100, 110 }, Widths(P("plain.pdf")));
         }
 
+        /// <summary>
+        /// Copies the qpdf launcher beside the test host, as it stands beside the exe: the program
+        /// looks for it there. The caller deletes the returned path.
+        /// </summary>
+        internal static string PlaceQpdf(string dir)
+        {
+            string target = Path.Combine(dir, "qpdf.exe");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(CliTests).Assembly.Location), "qpdf.exe"), target, true);
+            return target;
+        }
+
+        /// <summary>What qpdf --show-encryption prints for the file.</summary>
+        internal static string Encryption(string path, string password)
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo("qpdf", "--show-encryption \"--password=" + password + "\" \"" + path + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var proc = System.Diagnostics.Process.Start(psi)) return proc.StandardOutput.ReadToEnd();
+        }
+
+        [Fact]
+        public void ProtectedInput_IsOpenedWithItsPassword_AndRestrictionsAloneStillEncrypt()
+        {
+            string a = MakePdf("a.pdf", 2);
+            Assert.Equal(0, Run("/silent", "/sec", "/pwd", "u", "/masterpwd", "o", "/out", P("p.pdf"), a));
+            Assert.Equal(0, Run("/silent", "/optimize", "/in_pwd", "o", "/out", P("opt.pdf"), P("p.pdf")));
+            Assert.Equal(new[] { 100, 110 }, Widths(P("opt.pdf")));
+            string qpdf = PlaceQpdf(AppDomain.CurrentDomain.BaseDirectory);
+            try { Assert.Equal(0, Run("/silent", "/sec", "/pwd", "new", "/aes256", "/in_pwd", "o", "/out", P("s.pdf"), P("p.pdf"))); }
+            finally { File.Delete(qpdf); }
+            Assert.Contains("R = 6", Encryption(P("s.pdf"), "new"));
+            Assert.Equal(0, Run("/silent", "/sec", "/noprint", "/out", P("n.pdf"), a));
+            Assert.Equal(new[] { 100, 110 }, Widths(P("n.pdf")));
+            Assert.Contains("print high resolution: not allowed", Encryption(P("n.pdf"), ""));
+        }
+
         [Fact]
         public void Properties_AreWritten()
         {
