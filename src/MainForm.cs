@@ -1213,7 +1213,7 @@ namespace prisara
                     if (!(ex is OperationCanceledException)) ShowToastNotification("エラー", ex.Message);
                     continue;
                 }
-                fnSetPdfPassword(path, usedPassword, Upass_tmp, Opass_tmp, EncryptionMethod_tmp == "AES-256", allowPrinting_tmp, allowModifyContents_tmp, allowCopy_tmp, allowModifyAnnotations_tmp, allowFillIn_tmp, allowScreenReaders_tmp, allowAssembly_tmp);
+                fnSetPdfPassword(path, usedPassword, Upass_tmp, Opass_tmp, EncryptionMethod_tmp == "AES-256", allowPrinting_tmp, allowModifyContents_tmp, allowCopy_tmp, allowModifyAnnotations_tmp, allowFillIn_tmp, allowScreenReaders_tmp, allowAssembly_tmp, allowDegradedPrinting_tmp);
             }
         }
 

@@ -321,7 +321,7 @@ namespace prisara
             return sb.ToString();
         }
 
-        private void fnSetPdfPassword(string sPdfFilePath, string existingPassword, string userpass, string ownerpass, bool isAes256, bool allowPrint, bool allowModify, bool allowCopy, bool allowAnnotate, bool allowFill, bool allowScreenReader, bool allowAssemble)
+        private void fnSetPdfPassword(string sPdfFilePath, string existingPassword, string userpass, string ownerpass, bool isAes256, bool allowPrint, bool allowModify, bool allowCopy, bool allowAnnotate, bool allowFill, bool allowScreenReader, bool allowAssemble, bool allowDegradedPrint)
         {
             try {
                 string qpdfPath = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "qpdf.exe");
@@ -338,7 +338,7 @@ namespace prisara
                 // AES-256 with an empty owner password is refused by qpdf unless --allow-insecure
                 // is given. The 128-bit path forces AES instead of RC4.
                 if (isAes256) { arguments.Add("--bits=256"); if (string.IsNullOrEmpty(ownerpass)) { arguments.Add("--allow-insecure"); } } else { arguments.Add("--bits=128"); arguments.Add("--use-aes=y"); }
-                arguments.Add("--print=" + (allowPrint ? "full" : "none")); arguments.Add("--modify-other=" + (allowModify ? "y" : "n")); arguments.Add("--extract=" + (allowCopy ? "y" : "n")); arguments.Add("--annotate=" + (allowAnnotate ? "y" : "n")); arguments.Add("--form=" + (allowFill ? "y" : "n")); arguments.Add("--accessibility=" + (allowScreenReader ? "y" : "n")); arguments.Add("--assemble=" + (allowAssemble ? "y" : "n"));
+                arguments.Add("--print=" + (allowPrint ? "full" : allowDegradedPrint ? "low" : "none")); arguments.Add("--modify-other=" + (allowModify ? "y" : "n")); arguments.Add("--extract=" + (allowCopy ? "y" : "n")); arguments.Add("--annotate=" + (allowAnnotate ? "y" : "n")); arguments.Add("--form=" + (allowFill ? "y" : "n")); arguments.Add("--accessibility=" + (allowScreenReader ? "y" : "n")); arguments.Add("--assemble=" + (allowAssemble ? "y" : "n"));
                 // The "--" ends the option list, so a path starting with a dash is not read as an
                 // option. Paths are quoted but not escaped, so they must not contain a double
                 // quote.

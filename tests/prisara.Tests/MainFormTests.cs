@@ -195,6 +195,33 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void Password_LowResolutionPrintingReachesQpdf()
+    {
+        UiThread.Run(() =>
+        {
+            Drop(MakePdf("s.pdf", 1, 100));
+            Select(0);
+            var t = new Timer { Interval = 200 };
+            t.Tick += (s, e) =>
+            {
+                foreach (FormPassword m in Application.OpenForms.OfType<FormPassword>().ToArray())
+                {
+                    Get<TextBox>(m, "txtOwnerPass").Text = "o";
+                    Get<CheckBox>(m, "chkPrint").Checked = false;
+                    Get<Button>(m, "btnOK").PerformClick();
+                }
+            };
+            string qpdf = prisara.Tests.CliTests.PlaceQpdf(Application.StartupPath);
+            t.Start();
+            try { Click("PasswordToolStripMenuItem_Click"); }
+            finally { t.Dispose(); File.Delete(qpdf); }
+            string shown = prisara.Tests.CliTests.Encryption(P("s_セキュリティ.pdf"), "o");
+            Assert.Contains("print low resolution: allowed", shown);
+            Assert.Contains("print high resolution: not allowed", shown);
+        });
+    }
+
+    [Fact]
     public void Options_SurviveANewWindow_AndSendOutputToTheChosenFolder()
     {
         UiThread.Run(() =>
