@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Drawing;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using System.Security.Cryptography;
 using PdfSharp;
@@ -261,7 +262,8 @@ namespace prisara
         }
 
         /// <summary>
-        /// Writes all five settings every time, as 1/0 flags plus the raw directory. Write failures
+        /// Writes all five settings every time, as 1/0 flags plus the raw directory, and keeps the
+        /// sections that follow them, such as the visual editor's [VisualEditor]. Write failures
         /// are ignored, so settings are then simply not kept.
         /// </summary>
         private void SaveSettings()
@@ -275,6 +277,7 @@ namespace prisara
                 lines.Add("CustomOutputDir=" + customOutputDir);
                 lines.Add("PreviewEnabled=" + (preview_m.Checked ? "1" : "0"));
                 lines.Add("UseTesseractOcr=" + (useTesseractOcrToolStripMenuItem.Checked ? "1" : "0"));
+                if (File.Exists(iniPath)) lines.AddRange(File.ReadAllLines(iniPath).SkipWhile(l => !l.TrimStart().StartsWith("[")));
                 File.WriteAllLines(iniPath, lines);
             }
             catch

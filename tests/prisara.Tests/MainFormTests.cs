@@ -230,9 +230,11 @@ public class MainFormTests : IDisposable
             try
             {
                 string outDir = Directory.CreateDirectory(P("out")).FullName;
+                File.WriteAllText(ini, "[VisualEditor]\nPropSize=28\n");
                 form.GetType().GetField("customOutputDir", Any).SetValue(form, outDir);
                 Get<ToolStripMenuItem>(form, "outputSelectDirToolStripMenuItem").Checked = true;
                 Click("autoNamingToolStripMenuItem_Click");
+                Assert.Equal("28", new IniFile(ini).GetValue("VisualEditor", "PropSize", ""));
                 using (MainForm again = new MainForm())
                 {
                     Assert.True(Get<ToolStripMenuItem>(again, "outputSelectDirToolStripMenuItem").Checked);
