@@ -334,6 +334,9 @@ namespace prisara
                 // Needed only when the source is already encrypted, so qpdf can open it before
                 // re-encrypting.
                 if (!string.IsNullOrEmpty(existingPassword)) { arguments.Add("--password=\"" + EscapeQpdfArgValue(existingPassword) + "\""); }
+                // Without an owner password a random one is set: an empty one would open the file
+                // as owner with no password at all, and void the restrictions.
+                if (string.IsNullOrEmpty(ownerpass)) ownerpass = Guid.NewGuid().ToString("N");
                 arguments.Add("--encrypt"); arguments.Add("--user-password=\"" + EscapeQpdfArgValue(userpass) + "\""); arguments.Add("--owner-password=\"" + EscapeQpdfArgValue(ownerpass) + "\"");
                 // AES-256 with an empty owner password is refused by qpdf unless --allow-insecure
                 // is given. The 128-bit path forces AES instead of RC4.
@@ -363,6 +366,8 @@ namespace prisara
                 List<string> arguments = new List<string>();
                 arguments.Add("--linearize");
                 arguments.Add("--encrypt");
+                // A random owner password, as in fnSetPdfPassword, when none is given.
+                if (string.IsNullOrEmpty(ownerpass)) ownerpass = Guid.NewGuid().ToString("N");
                 arguments.Add("--user-password=\"" + EscapeQpdfArgValue(userpass ?? "") + "\"");
                 arguments.Add("--owner-password=\"" + EscapeQpdfArgValue(ownerpass ?? "") + "\"");
                 arguments.Add("--bits=256");

@@ -438,9 +438,9 @@ namespace prisara
                 try
                 {
                     string userPassStr = userPwd ?? "";
-                    // If no owner password is given, the user password is reused. If both are
-                    // empty, a random GUID is used so the owner password is never blank.
-                    string ownerPassStr = !string.IsNullOrEmpty(ownerPwd) ? ownerPwd : (string.IsNullOrEmpty(userPassStr) ? Guid.NewGuid().ToString("N") : userPassStr);
+                    // If no owner password is given, a random GUID is used, so the owner password
+                    // is never blank and never the user password, which would void the restrictions.
+                    string ownerPassStr = !string.IsNullOrEmpty(ownerPwd) ? ownerPwd : Guid.NewGuid().ToString("N");
 
                     List<string> qArgs = new List<string>();
                     qArgs.Add("--linearize");
@@ -497,12 +497,13 @@ namespace prisara
             using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Modify, null, true, inPassword))
             {
                 PdfSecuritySettings sec = doc.SecuritySettings;
-                // Empty values leave any password already held in the settings unchanged instead
-                // of clearing it. With neither given, a random owner password (as in the AES-256
-                // branch) makes PDFsharp encrypt, so the restrictions are kept.
+                // An empty user password leaves any password already held in the settings
+                // unchanged instead of clearing it. Without an owner password, a random one (as in
+                // the AES-256 branch) makes PDFsharp encrypt, and keeps the user password from
+                // also being the owner password, so the restrictions are kept.
                 if (!string.IsNullOrEmpty(userPwd)) sec.UserPassword = userPwd;
                 if (!string.IsNullOrEmpty(ownerPwd)) sec.OwnerPassword = ownerPwd;
-                else if (string.IsNullOrEmpty(userPwd)) sec.OwnerPassword = Guid.NewGuid().ToString("N");
+                else sec.OwnerPassword = Guid.NewGuid().ToString("N");
 
                 sec.PermitPrint = allowPrint;
                 sec.PermitExtractContent = allowCopy;

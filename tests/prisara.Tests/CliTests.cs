@@ -151,6 +151,10 @@ namespace prisara.Tests
             try { Assert.Equal(0, Run("/silent", "/sec", "/pwd", "new", "/aes256", "/in_pwd", "o", "/out", P("s.pdf"), P("p.pdf"))); }
             finally { File.Delete(qpdf); }
             Assert.Contains("R = 6", Encryption(P("s.pdf"), "new"));
+            // Without /masterpwd the user password opens the file as user only, in both branches.
+            Assert.DoesNotContain("Supplied password is owner password", Encryption(P("s.pdf"), "new"));
+            Assert.Equal(0, Run("/silent", "/sec", "/pwd", "u", "/noprint", "/out", P("u.pdf"), a));
+            Assert.DoesNotContain("Supplied password is owner password", Encryption(P("u.pdf"), "u"));
             Assert.Equal(0, Run("/silent", "/sec", "/noprint", "/out", P("n.pdf"), a));
             Assert.Equal(new[] { 100, 110 }, Widths(P("n.pdf")));
             Assert.Contains("print high resolution: not allowed", Encryption(P("n.pdf"), ""));

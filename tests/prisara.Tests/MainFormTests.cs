@@ -195,7 +195,7 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Password_LowResolutionPrintingReachesQpdf()
+    public void Password_LowResolutionPrintingReachesQpdf_AndAUserPasswordAloneGivesNoOwnerRights()
     {
         UiThread.Run(() =>
         {
@@ -206,7 +206,7 @@ public class MainFormTests : IDisposable
             {
                 foreach (FormPassword m in Application.OpenForms.OfType<FormPassword>().ToArray())
                 {
-                    Get<TextBox>(m, "txtOwnerPass").Text = "o";
+                    Get<TextBox>(m, "txtUserPass").Text = "u";
                     Get<CheckBox>(m, "chkPrint").Checked = false;
                     Get<Button>(m, "btnOK").PerformClick();
                 }
@@ -215,7 +215,8 @@ public class MainFormTests : IDisposable
             t.Start();
             try { Click("PasswordToolStripMenuItem_Click"); }
             finally { t.Dispose(); File.Delete(qpdf); }
-            string shown = prisara.Tests.CliTests.Encryption(P("s_セキュリティ.pdf"), "o");
+            string shown = prisara.Tests.CliTests.Encryption(P("s_セキュリティ.pdf"), "u");
+            Assert.DoesNotContain("Supplied password is owner password", prisara.Tests.CliTests.Encryption(P("s_セキュリティ.pdf"), ""));
             Assert.Contains("print low resolution: allowed", shown);
             Assert.Contains("print high resolution: not allowed", shown);
         });
