@@ -244,7 +244,7 @@ namespace prisara
             if (string.IsNullOrEmpty(outDir))
                 outDir = Path.GetDirectoryName(file);
 
-            if (!Directory.Exists(outDir))
+            if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir))
                 Directory.CreateDirectory(outDir);
 
             List<string> outFiles = new List<string>();
@@ -735,7 +735,7 @@ namespace prisara
                 else
                 {
                     string targetDir = string.IsNullOrEmpty(outDir) ? Path.GetDirectoryName(file) : (outDirIsFile ? Path.GetDirectoryName(outDir) : outDir);
-                    if (!Directory.Exists(targetDir))
+                    if (!string.IsNullOrEmpty(targetDir) && !Directory.Exists(targetDir))
                         Directory.CreateDirectory(targetDir);
                     targetPath = Path.Combine(targetDir, Path.GetFileNameWithoutExtension(file) + ".pdf");
                 }

@@ -82,11 +82,23 @@ namespace prisara.Tests
         }
 
         [Fact]
-        public void Split_WritesOnePdfPerPage()
+        public void Split_WritesOnePdfPerPage_AndBareFileNamesWriteBesideThem()
         {
             string a = MakePdf("a.pdf", 3);
             Assert.Equal(0, Run("/silent", "/split", "/outdir", P("parts"), a));
             Assert.Equal(3, Directory.GetFiles(P("parts"), "*.pdf").Length);
+
+            using (var png = new System.Drawing.Bitmap(40, 20)) png.Save(P("pic.png"), System.Drawing.Imaging.ImageFormat.Png);
+            string cwd = Environment.CurrentDirectory;
+            try
+            {
+                Environment.CurrentDirectory = dir;
+                Assert.Equal(0, Run("/silent", "/split", "a.pdf"));
+                Assert.Equal(0, Run("/silent", "/convert", "pic.png"));
+            }
+            finally { Environment.CurrentDirectory = cwd; }
+            Assert.Equal(new[] { 120 }, Widths(P("a_003.pdf")));
+            Assert.Single(Widths(P("pic.pdf")));
         }
 
         [Fact]
