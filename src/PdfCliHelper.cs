@@ -701,13 +701,9 @@ namespace prisara
             // Any format other than jpg or jpeg is treated as png; both JPEG names write .jpg files.
             ext = (ext == "jpg" || ext == "jpeg") ? "jpg" : "png";
 
-            PdfiumUtility.RasterizePdfAsync(file, outDir, dpi, ext == "jpg", password).GetAwaiter().GetResult();
-
             List<string> imageFiles = new List<string>();
-            // Every matching file in the folder is returned, including images that were there
-            // before this call.
-            string[] files = Directory.GetFiles(outDir, "*." + ext);
-            imageFiles.AddRange(files);
+            // Only the pages written by this call are returned, not older images in the folder.
+            imageFiles.AddRange(PdfiumUtility.RasterizePdfAsync(file, outDir, dpi, ext == "jpg", password).GetAwaiter().GetResult());
             return imageFiles;
         }
 

@@ -24,12 +24,13 @@ namespace prisara
         public static bool UseTesseractOcr = TesseractRunner.IsInstalled;
 
         /// <summary>
-        /// 各ページを dpi の PNG（saveAsJpeg なら JPEG）にして outDir に保存する（名前は &lt;PDF名&gt;_001.png ...）。
+        /// 各ページを dpi の PNG（saveAsJpeg なら JPEG）にして outDir に保存し（名前は &lt;PDF名&gt;_001.png ...）、ページ順のパスを返す。
         /// </summary>
-        public static Task RasterizePdfAsync(string pdfPath, string outDir, double dpi, bool saveAsJpeg, string password)
+        public static Task<List<string>> RasterizePdfAsync(string pdfPath, string outDir, double dpi, bool saveAsJpeg, string password)
         {
             return Task.Run(() =>
             {
+                var paths = new List<string>();
                 string name = Path.GetFileNameWithoutExtension(pdfPath);
                 using (IDocReader doc = DocLib.Instance.GetDocReader(pdfPath, password, new PageDimensions(dpi / 72.0)))
                 {
@@ -39,10 +40,12 @@ namespace prisara
                         using (Bitmap bmp = ToBitmap(page))
                         {
                             bmp.SetResolution((float)dpi, (float)dpi);
-                            bmp.Save(Path.Combine(outDir, string.Format("{0}_{1:D3}.{2}", name, i + 1, saveAsJpeg ? "jpg" : "png")), saveAsJpeg ? ImageFormat.Jpeg : ImageFormat.Png);
+                            paths.Add(Path.Combine(outDir, string.Format("{0}_{1:D3}.{2}", name, i + 1, saveAsJpeg ? "jpg" : "png")));
+                            bmp.Save(paths[i], saveAsJpeg ? ImageFormat.Jpeg : ImageFormat.Png);
                         }
                     }
                 }
+                return paths;
             });
         }
 
