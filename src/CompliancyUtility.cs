@@ -70,7 +70,7 @@ namespace prisara
                 // The keyword is inserted into the pattern unescaped, so keywords must stay free
                 // of regex metacharacters. Keyword order matters: the first keyword whose date
                 // parses wins, so issue dates are preferred over due or delivery dates.
-                var match = Regex.Match(text, kw + @"[\s:：]*([0-9０-９]{4}|[令和平成RHS]{1,2}[0-9０-９]{1,2})[\s年./-]*(\d{1,2})[\s月./-]*(\d{1,2})日?", RegexOptions.IgnoreCase);
+                var match = Regex.Match(text, kw + @"[\s:：]*([0-9０-９]{4}|[令和平成RHS]{1,2})[\s年./-]*(\d{1,2})[\s年月./-]*(\d{1,2})[\s月./-]*(\d{1,2})?日?", RegexOptions.IgnoreCase);
                 if (match.Success) {
                     string formatted = FormatDateMatch(match);
                     if (!string.IsNullOrEmpty(formatted)) return formatted;
@@ -79,7 +79,7 @@ namespace prisara
 
             var patterns = new[] {
                 @"(20\d{2})[\s年/.-]*(\d{1,2})[\s月/.-]*(\d{1,2})日?",
-                @"(令和|R|H|S)\s*(\d{1,2})[\s年./-]*(\d{1,2})[\s./-]*(\d{1,2})日?"
+                @"(令和|R|H|S)\s*(\d{1,2})[\s年./-]*(\d{1,2})[\s月./-]*(\d{1,2})日?"
             };
 
             foreach(var pattern in patterns)
@@ -141,8 +141,9 @@ namespace prisara
                 "Net Amount", "Amount", "￥", @"\\"
             };
 
-            // More robust number matching allowing trailing dots/spaces/full width dots
-            string numPattern = @"([0-9][0-9,.\s′'""・]*[0-9])";
+            // Separators and spaces within one line are allowed; a line break or a decimal point
+            // ends the number, so separate numbers and decimals are not joined.
+            string numPattern = @"([0-9][0-9, 　\t′'""・]*[0-9])";
 
             // First pass: Explicit Total keywords
             foreach(var kw in primaryKeywords)
@@ -287,8 +288,9 @@ namespace prisara
                 if (idx >= 0) name = name.Substring(0, idx);
             }
 
-            // Trim only removes leading and trailing characters, so 御 or 中 inside a name is kept.
-            return name.Trim(new char[] { ' ', '\u3000', ':', '：', '様', '御', '中', '　', '(', '（', '）', ')', '・', '．' });
+            // 御 and 中 are not trimmed, since they begin or end real names (中村, 田中); 御中 is
+            // removed by the callers.
+            return name.Trim(new char[] { ' ', '\u3000', ':', '：', '様', '　', '(', '（', '）', ')', '・', '．' });
         }
 
         public static void UpdateCsvIndex(DenchohoInfo info)

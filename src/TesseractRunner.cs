@@ -122,8 +122,9 @@ namespace prisara
                     if (!exited)
                     {
                         // The process may exit between the timeout and Kill; the HasExited check
-                        // and the empty catch absorb that race.
-                        try { if (!process.HasExited) process.Kill(); } catch { }
+                        // and the empty catch absorb that race. Through cmd.exe, taskkill /T also
+                        // ends the tesseract it started.
+                        try { if (!process.HasExited) { if (useCmdFallback) Process.Start(new ProcessStartInfo("taskkill", "/T /F /PID " + process.Id) { CreateNoWindow = true, UseShellExecute = false }).WaitForExit(); else process.Kill(); } } catch { }
                         return null;
                     }
 
@@ -171,9 +172,10 @@ namespace prisara
             string jpRange = @"\u3000-\u303F\u3040-\u309F\u30A0-\u30FF\u4E00-\u9FFF\uFF00-\uFFEF";
             // Three passes run in order: spaces between two Japanese characters, then after one,
             // then before one. As a result, "日本 abc" becomes "日本abc" and "abc 日本" becomes "abc日本".
-            normalized = Regex.Replace(normalized, $"([{jpRange}])\\s+([{jpRange}])", "$1$2");
-            normalized = Regex.Replace(normalized, $"([{jpRange}])\\s+", "$1");
-            normalized = Regex.Replace(normalized, $"\\s+([{jpRange}])", "$1");
+            // Line breaks are not spaces here ([^\S\r\n]), so lines and paragraphs stay apart.
+            normalized = Regex.Replace(normalized, $"([{jpRange}])[^\\S\\r\\n]+([{jpRange}])", "$1$2");
+            normalized = Regex.Replace(normalized, $"([{jpRange}])[^\\S\\r\\n]+", "$1");
+            normalized = Regex.Replace(normalized, $"[^\\S\\r\\n]+([{jpRange}])", "$1");
 
             // 改行コードを Windows 標準の CRLF に統一し、3行以上の連続改行を2行に圧縮
             normalized = normalized.Replace("\r\n", "\n").Replace('\r', '\n');
