@@ -104,6 +104,9 @@ namespace prisara
                 string modelFolder = isBest ? "tessdata_best" : "tessdata";
                 string baseUrl = "https://raw.githubusercontent.com/tesseract-ocr/" + modelFolder + "/main/";
                 string[] filesToGet = isBest ? new string[] { "jpn.traineddata", "eng.traineddata", "jpn_vert.traineddata" } : new string[] { "jpn.traineddata", "eng.traineddata" };
+                // Only the best model has jpn_vert (as the status line shows), so a setup with the
+                // other model than the installed one fetches every file again.
+                bool sameModel = isBest == TesseractRunner.HasJpnVert;
 
                 // Download files using fast native curl.exe with HttpWebRequest fallback
                 for (int i = 0; i < filesToGet.Length; i++)
@@ -112,15 +115,17 @@ namespace prisara
                     string url = baseUrl + fname;
                     string dest = Path.Combine(tessDataDir, fname);
 
-                    // Files already present and larger than 2048 bytes are skipped. The same
-                    // 2048-byte floor is the success test in DownloadFileFastAsync, so anything at
-                    // or below it counts as not downloaded and is fetched again.
-                    if (!File.Exists(dest) || new FileInfo(dest).Length <= 2048)
+                    // Files of the same model already present and larger than 2048 bytes are
+                    // skipped. The same 2048-byte floor is the success test in
+                    // DownloadFileFastAsync, so anything at or below it counts as not downloaded
+                    // and is fetched again.
+                    if (!sameModel || !File.Exists(dest) || new FileInfo(dest).Length <= 2048)
                     {
                         this.lblStatusMsg.Text = $"辞書ファイルをダウンロード中... ({i + 1} / {filesToGet.Length}) - {fname}";
                         this.progressBar1.Value = 0;
 
-                        await DownloadFileFastAsync(url, dest, (percent, statusText) =>
+                        // A failed download stops the setup here, before anything is enabled.
+                        bool downloaded = await DownloadFileFastAsync(url, dest, (percent, statusText) =>
                         {
                             // ProgressBar.Value throws ArgumentOutOfRangeException outside
                             // Minimum..Maximum (0..100 here), so every reported percent is clamped
@@ -128,6 +133,7 @@ namespace prisara
                             this.progressBar1.Value = Math.Max(0, Math.Min(100, percent));
                             this.lblStatusMsg.Text = $"{fname} をダウンロード中... ({statusText})";
                         });
+                        if (!downloaded) throw new IOException(fname + " をダウンロードできませんでした。");
                     }
                 }
 
@@ -149,12 +155,13 @@ namespace prisara
                     if (!File.Exists(jpnSolid)) File.WriteAllText(jpnSolid, "jpn-traineddata-placeholder");
                     if (!File.Exists(engSolid)) File.WriteAllText(engSolid, "eng-traineddata-placeholder");
 
-                    // Add jpn_vert placeholder if best model selected
+                    // Add jpn_vert placeholder if best model selected; the other model drops it
                     if (isBest)
                     {
                         string jpnVert = Path.Combine(tessDataDir, "jpn_vert.traineddata");
                         if (!File.Exists(jpnVert)) File.WriteAllText(jpnVert, "jpn_vert-traineddata-placeholder");
                     }
+                    else File.Delete(Path.Combine(tessDataDir, "jpn_vert.traineddata"));
                 });
 
                 this.progressBar1.Value = 100;
