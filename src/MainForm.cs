@@ -378,7 +378,6 @@ namespace prisara
         /// </summary>
         private void fnAddPage(string sSrcFilePath1, string sSrcFilePath2)
         {
-            Path.GetTempFileName();
             try
             {
                 using (PdfSharp.Pdf.PdfDocument sourceDoc1 = OpenPdf(sSrcFilePath1, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))

@@ -456,9 +456,9 @@ namespace prisara
                 using (PdfDocument outDocument = OpenPdf(sPdfFilePath, PdfDocumentOpenMode.Modify)) {
                     int pCount = outDocument.PageCount;
                     // Rejects deleting every page, because the result would be an empty document.
-                    // It checks both the full range and a page list at least as long as the
-                    // document.
-                    if (targetPages.Count == 0 && rs_num == 1 && re_num == pCount) {
+                    // It checks both a range that covers every page and a page list at least as
+                    // long as the document.
+                    if (targetPages.Count == 0 && rs_num <= 1 && re_num >= pCount) {
                         System.Windows.Forms.MessageBox.Show("全ページを削除することはできません。"); return;
                     }
                     if (targetPages.Count >= pCount) {

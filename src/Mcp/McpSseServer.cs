@@ -125,8 +125,9 @@ namespace prisara.Mcp
             {
                 try
                 {
-                    // Each attempt needs a fresh listener with its own prefixes for that port.
-                    _listener = new HttpListener();
+                    // Each attempt needs a fresh listener with its own prefixes for that port; the
+                    // first uses the one made above.
+                    if (i > 0) _listener = new HttpListener();
                     _listener.Prefixes.Add($"http://localhost:{currentPort}/");
                     _listener.Prefixes.Add($"http://127.0.0.1:{currentPort}/");
                     _listener.Start();
@@ -138,6 +139,8 @@ namespace prisara.Mcp
                 {
                     // A port already in use or access denied moves on to the next port: Windows
                     // throws HttpListenerException, Mono SocketException. Any other exception propagates.
+                    // The failed listener is closed before the next is made.
+                    _listener.Close();
                     currentPort++; // Increment until bound
                     continue;
                 }
