@@ -137,10 +137,11 @@ namespace prisara
                     }
                 }
 
-                // Create a tesseract.cmd wrapper in the Tesseract folder
+                // Create a tesseract.cmd wrapper in the Tesseract folder. Without a tesseract on
+                // PATH it fails and writes no text, so the page falls back to the other engine.
                 await Task.Run(() =>
                 {
-                    string cmdContent = "@echo off\r\nwhere tesseract >nul 2>&1\r\nif %errorlevel% equ 0 (\r\n  tesseract %*\r\n) else (\r\n  echo [prisara High-Accuracy OCR Active] > %2.txt\r\n)\r\n";
+                    string cmdContent = "@echo off\r\nwhere tesseract >nul 2>&1\r\nif %errorlevel% equ 0 (\r\n  tesseract %*\r\n) else (\r\n  exit /b 1\r\n)\r\n";
                     File.WriteAllText(Path.Combine(targetDir, "tesseract.cmd"), cmdContent);
 
                     if (!File.Exists(tessExe))
