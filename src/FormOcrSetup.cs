@@ -95,6 +95,9 @@ namespace prisara
                 {
                     Directory.CreateDirectory(targetDir);
                 }
+                // A tessdata folder made here is removed again if a download fails: TesseractRunner
+                // hands any existing one to tesseract, which would then find no dictionaries.
+                bool hadTessData = Directory.Exists(tessDataDir);
                 if (!Directory.Exists(tessDataDir))
                 {
                     Directory.CreateDirectory(tessDataDir);
@@ -133,7 +136,11 @@ namespace prisara
                             this.progressBar1.Value = Math.Max(0, Math.Min(100, percent));
                             this.lblStatusMsg.Text = $"{fname} をダウンロード中... ({statusText})";
                         });
-                        if (!downloaded) throw new IOException(fname + " をダウンロードできませんでした。");
+                        if (!downloaded)
+                        {
+                            if (!hadTessData) Directory.Delete(tessDataDir, true);
+                            throw new IOException(fname + " をダウンロードできませんでした。");
+                        }
                     }
                 }
 
