@@ -183,8 +183,8 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(files[0]);
-                string dummy = Path.GetFileNameWithoutExtension(files[0]);
-                outputFile = Path.Combine(dir, dummy + "_結合.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(files[0]);
+                outputFile = Path.Combine(dir, baseName + "_結合.pdf");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
@@ -205,8 +205,8 @@ namespace prisara
                         string ext = Path.GetExtension(file).ToLowerInvariant();
                         if (ext == ".pdf")
                         {
-                            string tempPath;
-                            PdfDocument existingDoc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Import, null, true, password);
+                            string usedPassword;
+                            PdfDocument existingDoc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Import, null, true, password);
                             openedDocs.Add(existingDoc);
                             int count = existingDoc.PageCount;
                             for (int i = 0; i < count; i++)
@@ -248,8 +248,8 @@ namespace prisara
                 Directory.CreateDirectory(outDir);
 
             List<string> outFiles = new List<string>();
-            string tempPath;
-            using (PdfDocument sourceDoc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Import, null, true, password))
+            string usedPassword;
+            using (PdfDocument sourceDoc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Import, null, true, password))
             {
                 string baseName = Path.GetFileNameWithoutExtension(file);
                 for (int i = 0; i < sourceDoc.PageCount; i++)
@@ -280,16 +280,16 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + "_抽出.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + "_抽出.pdf");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
             if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir))
                 Directory.CreateDirectory(outDir);
 
-            string tempPath;
-            using (PdfDocument sourceDoc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Import, null, true, password))
+            string usedPassword;
+            using (PdfDocument sourceDoc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Import, null, true, password))
             {
                 HashSet<int> pages = ParsePageNumbers(pagesStr, sourceDoc.PageCount);
                 if (pages.Count == 0)
@@ -324,16 +324,16 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + "_削除.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + "_削除.pdf");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
             if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir))
                 Directory.CreateDirectory(outDir);
 
-            string tempPath;
-            using (PdfDocument sourceDoc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Import, null, true, password))
+            string usedPassword;
+            using (PdfDocument sourceDoc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Import, null, true, password))
             {
                 HashSet<int> pages = ParsePageNumbers(pagesStr, sourceDoc.PageCount);
                 if (pages.Count == 0)
@@ -376,16 +376,16 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + "_回転.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + "_回転.pdf");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
             if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir))
                 Directory.CreateDirectory(outDir);
 
-            string tempPath;
-            using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Modify, null, true, password))
+            string usedPassword;
+            using (PdfDocument doc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Modify, null, true, password))
             {
                 HashSet<int> pages = ParsePageNumbers(pagesStr, doc.PageCount);
                 // An empty selection, from no /pages value or one that matches no page, rotates
@@ -419,8 +419,8 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + "_セキュリティ.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + "_セキュリティ.pdf");
             }
 
             // 出力先ディレクトリ作成
@@ -492,9 +492,9 @@ namespace prisara
             }
 
             // qpdfが見つからない場合やRC4暗号化の場合、PDFsharpを用いて暗号化
-            string tempPath;
+            string usedPassword;
             // This path opens the file with inPassword, as the qpdf path above does.
-            using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Modify, null, true, inPassword))
+            using (PdfDocument doc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Modify, null, true, inPassword))
             {
                 PdfSecuritySettings sec = doc.SecuritySettings;
                 // An empty user password leaves any password already held in the settings
@@ -525,8 +525,8 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + "_解除.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + "_解除.pdf");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
@@ -563,10 +563,10 @@ namespace prisara
             }
 
             // qpdfがない場合のC#による強制保存
-            string tempPath;
+            string usedPassword;
             // Copying pages into a new document saves them without the source's security settings,
             // so the output has no password.
-            using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Import, null, true, password))
+            using (PdfDocument doc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Import, null, true, password))
             {
                 using (PdfDocument newDoc = new PdfDocument())
                 {
@@ -632,8 +632,8 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + "_最適化.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + "_最適化.pdf");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
@@ -701,10 +701,8 @@ namespace prisara
             // Any format other than jpg or jpeg is treated as png; both JPEG names write .jpg files.
             ext = (ext == "jpg" || ext == "jpeg") ? "jpg" : "png";
 
-            List<string> imageFiles = new List<string>();
             // Only the pages written by this call are returned, not older images in the folder.
-            imageFiles.AddRange(PdfiumUtility.RasterizePdfAsync(file, outDir, dpi, ext == "jpg", password).GetAwaiter().GetResult());
-            return imageFiles;
+            return PdfiumUtility.RasterizePdfAsync(file, outDir, dpi, ext == "jpg", password).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -771,16 +769,16 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + "_プロパティ.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + "_プロパティ.pdf");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
             if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir))
                 Directory.CreateDirectory(outDir);
 
-            string tempPath;
-            using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Modify, null, true, password))
+            string usedPassword;
+            using (PdfDocument doc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Modify, null, true, password))
             {
                 // Null leaves a field unchanged, while an empty string clears it.
                 if (title != null) doc.Info.Title = title;
@@ -805,22 +803,22 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + ".txt");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + ".txt");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
             if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir))
                 Directory.CreateDirectory(outDir);
 
-            string tempPath;
+            string usedPassword;
             // Opening the file here checks that it can be read with the password and fills
-            // tempPath, which the text extractor then uses.
-            using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Import, null, true, password))
+            // usedPassword, which the text extractor then uses.
+            using (PdfDocument doc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Import, null, true, password))
             {
             }
 
-            string text = PdfiumUtility.RenderPageForOcrAndExtractAsync(file, tempPath, null).GetAwaiter().GetResult();
+            string text = PdfiumUtility.RenderPageForOcrAndExtractAsync(file, usedPassword, null).GetAwaiter().GetResult();
             File.WriteAllText(outputFile, text, Encoding.UTF8);
             return outputFile;
         }
@@ -840,8 +838,8 @@ namespace prisara
                 Directory.CreateDirectory(outDir);
 
             List<string> outFiles = new List<string>();
-            string tempPath;
-            using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.ReadOnly, null, true, password))
+            string usedPassword;
+            using (PdfDocument doc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.ReadOnly, null, true, password))
             {
                 int imgCounter = 1;
                 foreach (PdfPage page in doc.Pages)
@@ -920,16 +918,16 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + (isXml ? "_Bookmarks.xml" : "_Bookmarks.txt"));
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + (isXml ? "_Bookmarks.xml" : "_Bookmarks.txt"));
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
             if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir))
                 Directory.CreateDirectory(outDir);
 
-            string tempPath;
-            using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.ReadOnly, null, true, password))
+            string usedPassword;
+            using (PdfDocument doc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.ReadOnly, null, true, password))
             {
                 if (isXml)
                 {
@@ -1019,8 +1017,8 @@ namespace prisara
             if (string.IsNullOrEmpty(outputFile))
             {
                 string dir = Path.GetDirectoryName(file);
-                string dummy = Path.GetFileNameWithoutExtension(file);
-                outputFile = Path.Combine(dir, dummy + "_しおり付与.pdf");
+                string baseName = Path.GetFileNameWithoutExtension(file);
+                outputFile = Path.Combine(dir, baseName + "_しおり付与.pdf");
             }
 
             string outDir = Path.GetDirectoryName(outputFile);
@@ -1028,8 +1026,8 @@ namespace prisara
                 Directory.CreateDirectory(outDir);
 
             string ext = Path.GetExtension(bookmarkPath).ToLowerInvariant();
-            string tempPath;
-            using (PdfDocument doc = PdfUtility.OpenPdf(file, out tempPath, PdfDocumentOpenMode.Modify, null, true, password))
+            string usedPassword;
+            using (PdfDocument doc = PdfUtility.OpenPdf(file, out usedPassword, PdfDocumentOpenMode.Modify, null, true, password))
             {
                 // Existing bookmarks are removed first so an import replaces the outline tree
                 // instead of appending to it.
