@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace prisara
 {
     /// <summary>
-    /// Header/footer settings dialog read by fnPageaddBatch. Each radio group (kind, font, align,
+    /// Header/footer settings dialog read by fnHeaderFooterBatch. Each radio group (kind, font, align,
     /// printed pages) sits in its own panel so only one choice per group can be checked.
     /// </summary>
     public class Form3 : Form

@@ -1185,7 +1185,7 @@ namespace prisara
 
         private void HeaderFooterToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            fnPageaddBatch(SelectedPdfPaths());
+            fnHeaderFooterBatch(SelectedPdfPaths());
         }
 
         /// <summary>

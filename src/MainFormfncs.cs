@@ -139,15 +139,15 @@ namespace prisara
         /// Shows the settings dialog once and then applies the same settings to every file. Files
         /// are either saved one by one or merged into one document with a bookmark per file.
         /// </summary>
-        private void fnPageaddBatch(List<string> targetPdfFiles)
+        private void fnHeaderFooterBatch(List<string> targetPdfFiles)
         {
             if (targetPdfFiles == null || targetPdfFiles.Count == 0) return;
 
             var cfg = new HeaderFooterConfig();
-            using (Form3 w3 = new Form3())
+            using (Form3 form3 = new Form3())
             {
-                w3.mainform = this;
-                w3.Text = "ヘッダー・フッター設定";
+                form3.mainform = this;
+                form3.Text = "ヘッダー・フッター設定";
                 // With one file, the end page is preset to its page count. If the file cannot be
                 // opened here, the dialog keeps its own defaults and the error surfaces later when
                 // processing.
@@ -157,67 +157,67 @@ namespace prisara
                     {
                         using (var fDoc = OpenPdf(targetPdfFiles[0], PdfDocumentOpenMode.InformationOnly))
                         {
-                            w3.InitialEndPage = fDoc.PageCount;
-                            w3.page_end.Maximum = fDoc.PageCount;
-                            w3.page_end.Value = fDoc.PageCount;
+                            form3.InitialEndPage = fDoc.PageCount;
+                            form3.page_end.Maximum = fDoc.PageCount;
+                            form3.page_end.Value = fDoc.PageCount;
                         }
                     }
                     catch { }
                 }
                 else
                 {
-                    w3.InitialEndPage = 99999;
-                    w3.page_end.Maximum = 99999;
-                    w3.page_end.Value = 99999;
+                    form3.InitialEndPage = 99999;
+                    form3.page_end.Maximum = 99999;
+                    form3.page_end.Value = 99999;
                 }
 
-                w3.ShowDialog();
+                form3.ShowDialog();
                 // The dialog result is read from ok_flag, not from ShowDialog's return value.
                 // Anything other than "OK" cancels without processing.
                 if (ok_flag.Text != "OK") return;
 
                 // All dialog values are copied into cfg before the using block disposes the form.
-                cfg.Header1 = w3.h_f_text.Text; cfg.Header2 = w3.h_b_text.Text;
-                cfg.Foot1 = w3.f_f_text.Text; cfg.Foot2 = w3.f_b_text.Text;
-                cfg.StartPage = (int)w3.page_start.Value;
-                cfg.EndPage = (int)w3.page_end.Value;
-                cfg.StartNumber = (int)w3.page_snum.Value;
-                cfg.HeaderFontSize = (int)w3.h_font_size.Value;
-                cfg.FooterFontSize = (int)w3.f_font_size.Value;
-                cfg.HeaderMargin = (int)w3.h_margin.Value; cfg.FooterMargin = (int)w3.f_margin.Value;
-                cfg.HeaderSideMargin = (int)w3.h_side_margin.Value; cfg.FooterSideMargin = (int)w3.f_side_margin.Value;
+                cfg.Header1 = form3.h_f_text.Text; cfg.Header2 = form3.h_b_text.Text;
+                cfg.Foot1 = form3.f_f_text.Text; cfg.Foot2 = form3.f_b_text.Text;
+                cfg.StartPage = (int)form3.page_start.Value;
+                cfg.EndPage = (int)form3.page_end.Value;
+                cfg.StartNumber = (int)form3.page_snum.Value;
+                cfg.HeaderFontSize = (int)form3.h_font_size.Value;
+                cfg.FooterFontSize = (int)form3.f_font_size.Value;
+                cfg.HeaderMargin = (int)form3.h_margin.Value; cfg.FooterMargin = (int)form3.f_margin.Value;
+                cfg.HeaderSideMargin = (int)form3.h_side_margin.Value; cfg.FooterSideMargin = (int)form3.f_side_margin.Value;
                 // These checks are not else-chained, so if several are checked the
                 // highest-numbered one wins. If none is checked, the kind keeps its initial value.
-                if (w3.h_kind_1.Checked) cfg.HeaderKind = 1; if (w3.h_kind_2.Checked) cfg.HeaderKind = 2;
-                if (w3.h_kind_3.Checked) cfg.HeaderKind = 3; if (w3.h_kind_4.Checked) cfg.HeaderKind = 4;
-                if (w3.h_kind_5.Checked) cfg.HeaderKind = 5; if (w3.h_kind_6.Checked) cfg.HeaderKind = 6;
-                if (w3.f_kind_1.Checked) cfg.FooterKind = 1; if (w3.f_kind_2.Checked) cfg.FooterKind = 2;
-                if (w3.f_kind_3.Checked) cfg.FooterKind = 3; if (w3.f_kind_4.Checked) cfg.FooterKind = 4;
-                if (w3.f_kind_5.Checked) cfg.FooterKind = 5; if (w3.f_kind_6.Checked) cfg.FooterKind = 6;
+                if (form3.h_kind_1.Checked) cfg.HeaderKind = 1; if (form3.h_kind_2.Checked) cfg.HeaderKind = 2;
+                if (form3.h_kind_3.Checked) cfg.HeaderKind = 3; if (form3.h_kind_4.Checked) cfg.HeaderKind = 4;
+                if (form3.h_kind_5.Checked) cfg.HeaderKind = 5; if (form3.h_kind_6.Checked) cfg.HeaderKind = 6;
+                if (form3.f_kind_1.Checked) cfg.FooterKind = 1; if (form3.f_kind_2.Checked) cfg.FooterKind = 2;
+                if (form3.f_kind_3.Checked) cfg.FooterKind = 3; if (form3.f_kind_4.Checked) cfg.FooterKind = 4;
+                if (form3.f_kind_5.Checked) cfg.FooterKind = 5; if (form3.f_kind_6.Checked) cfg.FooterKind = 6;
 
                 // When font_load is checked, the font comes from the Mincho/Gothic choice.
                 // Otherwise a typed font name is used only if it is non-empty.
-                if (w3.font_load.Checked) {
-                    if (w3.h_font_m.Checked) cfg.HeaderFontName = "游明朝";
-                    if (w3.f_font_m.Checked) cfg.FooterFontName = "游明朝";
-                    if (w3.h_font_g.Checked) cfg.HeaderFontName = "游ゴシック";
-                    if (w3.f_font_g.Checked) cfg.FooterFontName = "游ゴシック";
+                if (form3.font_load.Checked) {
+                    if (form3.h_font_m.Checked) cfg.HeaderFontName = "游明朝";
+                    if (form3.f_font_m.Checked) cfg.FooterFontName = "游明朝";
+                    if (form3.h_font_g.Checked) cfg.HeaderFontName = "游ゴシック";
+                    if (form3.f_font_g.Checked) cfg.FooterFontName = "游ゴシック";
                 }
                 else
                 {
-                    if (!string.IsNullOrEmpty(w3.h_fontName.Text)) cfg.HeaderFontName = w3.h_fontName.Text;
-                    if (!string.IsNullOrEmpty(w3.f_fontName.Text)) cfg.FooterFontName = w3.f_fontName.Text;
+                    if (!string.IsNullOrEmpty(form3.h_fontName.Text)) cfg.HeaderFontName = form3.h_fontName.Text;
+                    if (!string.IsNullOrEmpty(form3.f_fontName.Text)) cfg.FooterFontName = form3.f_fontName.Text;
                 }
 
-                if (w3.h_align_center.Checked) cfg.HeaderAlign = 2; if (w3.h_align_right.Checked) cfg.HeaderAlign = 3;
-                if (w3.f_align_center.Checked) cfg.FooterAlign = 2; if (w3.f_align_right.Checked) cfg.FooterAlign = 3;
-                if (w3.h_odd_page.Checked) cfg.HeaderPagePrint = 1; if (w3.h_even_page.Checked) cfg.HeaderPagePrint = 2;
-                if (w3.f_odd_page.Checked) cfg.FooterPagePrint = 1; if (w3.f_even_page.Checked) cfg.FooterPagePrint = 2;
-                cfg.HeaderAlternate = w3.h_alternate.Checked; cfg.FooterAlternate = w3.f_alternate.Checked;
+                if (form3.h_align_center.Checked) cfg.HeaderAlign = 2; if (form3.h_align_right.Checked) cfg.HeaderAlign = 3;
+                if (form3.f_align_center.Checked) cfg.FooterAlign = 2; if (form3.f_align_right.Checked) cfg.FooterAlign = 3;
+                if (form3.h_odd_page.Checked) cfg.HeaderPagePrint = 1; if (form3.h_even_page.Checked) cfg.HeaderPagePrint = 2;
+                if (form3.f_odd_page.Checked) cfg.FooterPagePrint = 1; if (form3.f_even_page.Checked) cfg.FooterPagePrint = 2;
+                cfg.HeaderAlternate = form3.h_alternate.Checked; cfg.FooterAlternate = form3.f_alternate.Checked;
 
-                cfg.CombineAfterProcess = w3.chkCombine.Checked;
-                cfg.EnableTextOutline = w3.chkOutline.Checked;
-                cfg.EnableBackgroundFill = w3.chkBackground.Checked;
+                cfg.CombineAfterProcess = form3.chkCombine.Checked;
+                cfg.EnableTextOutline = form3.chkOutline.Checked;
+                cfg.EnableBackgroundFill = form3.chkBackground.Checked;
             }
 
             try
@@ -290,9 +290,9 @@ namespace prisara
             finally { progressBar1.Value = 0; UpdateTaskbarProgress(0, 100, TaskbarProgressBarState.NoProgress); }
         }
 
-        private void fnPageadd(string sPdfFilePath)
+        private void fnHeaderFooter(string sPdfFilePath)
         {
-            fnPageaddBatch(new List<string> { sPdfFilePath });
+            fnHeaderFooterBatch(new List<string> { sPdfFilePath });
         }
 
         /// <summary>
@@ -499,8 +499,7 @@ namespace prisara
                     using (MemoryStream ms = new MemoryStream()) {
                         PdfUtility.ApplyDefaultMetadata(outDocument);
                         outDocument.Save(ms, false);
-                        string newPath = sPdfFilePath;
-                        SaveAsProcessedFile(newPath, ms.ToArray(), "ページの抽出を完了しました。", "_抽出", false);
+                        SaveAsProcessedFile(sPdfFilePath, ms.ToArray(), "ページの抽出を完了しました。", "_抽出", false);
                     }
                 }
             }
