@@ -26,9 +26,7 @@ namespace prisara
                     return info;
                 }
 
-                string normalizedText = rawText;
-                
-                string date = ExtractDate(normalizedText);
+                string date = ExtractDate(rawText);
                 if (string.IsNullOrEmpty(date))
                 {
                     // With no date found, today's date is used with the 仮_ prefix so provisional
@@ -37,11 +35,11 @@ namespace prisara
                 }
                 info.Date = date;
 
-                info.Amount = ExtractAmount(normalizedText);
-                info.Partner = ExtractPartner(normalizedText);
+                info.Amount = ExtractAmount(rawText);
+                info.Partner = ExtractPartner(rawText);
 
                 // Robust Invoice number extraction with partial dash tolerance after T and strict lookbehind/lookahead
-                var regMatch = Regex.Match(normalizedText.Replace(" ", "").Replace("　", "").Replace("-", "").Replace("ー", ""), @"(?<![A-Z0-9])T(\d{13})(?!\d)"); 
+                var regMatch = Regex.Match(rawText.Replace(" ", "").Replace("　", "").Replace("-", "").Replace("ー", ""), @"(?<![A-Z0-9])T(\d{13})(?!\d)"); 
                 if (regMatch.Success) info.RegistrationNumber = "T" + regMatch.Groups[1].Value;
                 else 
                 {

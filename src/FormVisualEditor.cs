@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
@@ -192,12 +193,12 @@ namespace prisara
                     // index and pageNum are 1-based and restart at 1 for every file. The page
                     // tells pages apart by sourcePath plus index. For example, a 3-page file gives
                     // entries 1, 2 and 3.
-                    var pagesData = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(tempPaths, (tPath, idx) => new {
+                    var pagesData = tempPaths.Select((tPath, idx) => new {
                         index = idx + 1,
                         pageNum = idx + 1,
                         thumbnail = "https://editor.local/" + Path.GetFileName(tPath),
                         sourcePath = path
-                    }));
+                    }).ToList();
                     string json = JsonConvert.SerializeObject(pagesData);
                     // prepend is true for added files, so they are inserted at the front, while
                     // initial pages are appended (false). The JSON is embedded directly as a
@@ -351,12 +352,12 @@ namespace prisara
 
                     if (tempPaths != null)
                     {
-                        var pagesData = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(tempPaths, (tPath, idx) => new {
+                        var pagesData = tempPaths.Select((tPath, idx) => new {
                             index = idx + 1,
                             pageNum = idx + 1,
                             thumbnail = "https://editor.local/" + Path.GetFileName(tPath),
                             sourcePath = path
-                        }));
+                        }).ToList();
                         allPagesData.AddRange(pagesData);
                     }
                 }
@@ -409,8 +410,7 @@ namespace prisara
         {
             try
             {
-                string msgJson = e.WebMessageAsJson;
-                Newtonsoft.Json.Linq.JObject msg = Newtonsoft.Json.Linq.JObject.Parse(msgJson);
+                Newtonsoft.Json.Linq.JObject msg = Newtonsoft.Json.Linq.JObject.Parse(e.WebMessageAsJson);
                 string type = (string)msg["type"];
 
                 if (type == "drag_enter")
