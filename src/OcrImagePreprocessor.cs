@@ -127,7 +127,7 @@ namespace prisara
                     {
                         // For example, with lower=20 and upper=220, input 120 maps to 127.5, and
                         // gamma 0.9 raises it to about 136.
-                        float v = (float)(i - lower) / range * 255.0f;
+                        float v = (i - lower) / range * 255.0f;
                         // ガンマ曲線 (Gamma = 0.9) をかける
                         v = (float)(Math.Pow(v / 255.0, 0.9) * 255.0);
                         gammaLut[i] = (byte)Math.Max(0, Math.Min(255, (int)v));
